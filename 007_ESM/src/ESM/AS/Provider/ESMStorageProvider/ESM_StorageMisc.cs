@@ -1,0 +1,175 @@
+using System;
+using System.Management.Instrumentation;
+
+using System.Collections.Generic; //IENumerable for List
+using System.Linq;					//linq for list compare
+using ESM.AS.Provider.ESMStrgFsCommon;
+
+namespace ESM.AS.Provider.ESMStorageProvider
+{
+
+
+    /// <summary>
+    /// Class that defines the instrumentation class and methods/properties
+    /// exposed by the instrumentation. This class is instantiated 
+    /// dynamically by the Instrumentation.
+    /// </summary>
+    [System.Serializable()]
+    [ManagementEntity]
+    public class ESM_StorageMisc
+    {
+
+        #region Private members
+
+
+        #endregion
+
+        /// <summary>
+        /// Gets the value of Index:
+        /// </summary>
+        [ManagementKey]
+        public ushort Index
+        {
+            get
+            {
+                return _Index;
+            }
+            set
+            {
+                _Index = value;
+            }
+        }
+        private ushort _Index;
+
+
+        /// <summary>
+        /// Gets the value of InterfaceType:
+        /// </summary>
+        [ManagementProbe]
+        public short InterfaceType
+        {
+            get
+            {
+                return _InterfaceType;
+            }
+            set
+            {
+                _InterfaceType = value;
+            }
+        }
+        private short _InterfaceType;
+
+        /// <summary>
+        /// Gets the value of InterfaceTypeIndex:
+        /// </summary>
+        [ManagementProbe]
+        public ushort InterfaceTypeIndex
+        {
+            get
+            {
+                return _InterfaceTypeIndex;
+            }
+            set
+            {
+                _InterfaceTypeIndex = value;
+            }
+        }
+        private ushort _InterfaceTypeIndex;
+
+
+
+        /// <summary>
+        /// Static method that returns an instance of the 
+        /// ESM_StorageMisc class (a 'ESM_StorageMisc'
+        /// managed object in CIMOM.
+        /// If the Index is not found, an exception is thrown.
+        /// </summary>
+        ///
+        [ManagementBind]
+        public static ESM_StorageMisc ESMStorageMiscGetAction(ushort index)
+        {
+            // The result stays null until a list entry with a matching Index is found.
+            ESM_StorageMisc v_instance = default(ESM_StorageMisc);
+
+            try
+            {
+
+                StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_getAction_Start---");
+
+                ESM_StorageCommon.ESMStorageInitProvaider();
+                // Uses the same value as the enumerator below, so both read the same list of other
+                // devices.
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8200);
+
+                // The check compares the key against the list size, not against the stored Index
+                // values. For 2 entries, index 3 is rejected here, while index 2 goes on to the
+                // search.
+                if (commonData.StorageMiscList.Count < index)
+                {
+                    //Instance specified through key=value (index=x) does not exist
+                    StrgFsCommon.ESMStrgFsOutputErrorLog("Index not found");
+                    throw new InstrumentationException();
+                }
+
+                foreach (ESM_StorageMisc ins in commonData.StorageMiscList)
+                {
+                    // The match is made on the stored Index value, not on list position.
+                    if (ins._Index == index)
+                    {
+                        v_instance = ins;
+                        StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_getAction_End---");
+                        return v_instance;
+                    }
+                }
+
+                // Reached when the key passes the count check but no entry matches; the caller
+                // gets null instead of an exception.
+                return null;
+            }
+            catch (Exception ex)
+            {
+                // All failures, including the "Index not found" throw above, are logged and turned
+                // into a bare InstrumentationException.
+                StrgFsCommon.ESMStrgFsOutputErrorLog(ex.GetType().FullName + ":" + ex.Message);
+
+                StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_getAction_End---");
+
+                throw new InstrumentationException();
+            }
+        }
+
+        /// <summary>
+        /// Static method that returns a collection of all
+        /// ESM_StorageMisc instances in CIMOM (i.e. 
+        /// instrumented ESM_StorageMisc objects. This method is
+        /// called when the CIMOM receives a query for all
+        /// instances of the ESM_StorageMisc class.
+        /// </summary>
+        /// <returns>ESM_StorageMisc instance collection</returns>
+        [ManagementEnumerator]
+        public static IEnumerable<ESM_StorageMisc> ESMStorageMiscEnumAction()
+        {
+            try
+            {
+
+                StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_enumAction_Start---");
+
+                ESM_StorageCommon.ESMStorageInitProvaider();
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8200);
+
+                StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_enumAction_End---");
+                // Returns the shared list itself, not a copy.
+                return commonData.StorageMiscList;
+            }
+            catch (Exception ex)
+            {
+                StrgFsCommon.ESMStrgFsOutputErrorLog(ex.GetType().FullName + ":" + ex.Message);
+
+                StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageMisc_enumAction_End---");
+
+                throw new InstrumentationException();
+            }
+        }
+    }
+
+}
