@@ -18,15 +18,15 @@ namespace ESM.AS.Provider.Memory {
         /// one monitor.
         /// </summary>
         static ESM_PageFile() {
-            MemoryTraceLog.MethodStart(DeviceType.PAGEFILE);
+            MemoryTraceLog.MethodStart(DeviceType.PageFile);
             memory = new ESM_PageFile();
-            memory.MemType = DeviceType.PAGEFILE;
+            memory.MemType = DeviceType.PageFile;
             memory.memoryMonitor = new MemoryMonitor(memory.MemType);
             // Prefetch runs on its own thread so type initialization does not block on WMI
             // queries.
             Thread thread = new Thread(memory.memoryMonitor.prefetchWmiGinfo);
             thread.Start();
-            MemoryTraceLog.MethodEnd(DeviceType.PAGEFILE);
+            MemoryTraceLog.MethodEnd(DeviceType.PageFile);
         }
         [ManagementBind]
         public static ESM_PageFile Bind() {

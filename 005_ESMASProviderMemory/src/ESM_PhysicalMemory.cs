@@ -18,14 +18,14 @@ namespace ESM.AS.Provider.Memory {
         /// Bind.
         /// </summary>
         static ESM_PhysicalMemory() {
-            MemoryTraceLog.MethodStart(DeviceType.PHYSICAL_MEM);
+            MemoryTraceLog.MethodStart(DeviceType.Physical);
             memory = new ESM_PhysicalMemory();
-            memory.MemType = DeviceType.PHYSICAL_MEM;
+            memory.MemType = DeviceType.Physical;
             memory.memoryMonitor = new MemoryMonitor(memory.MemType);
             // Runs on a separate thread so type initialization does not wait on WMI.
             Thread thread = new Thread(memory.memoryMonitor.prefetchWmiGinfo);
             thread.Start();
-            MemoryTraceLog.MethodEnd(DeviceType.PHYSICAL_MEM);
+            MemoryTraceLog.MethodEnd(DeviceType.Physical);
         }
         [ManagementBind]
         public static ESM_PhysicalMemory Bind() {

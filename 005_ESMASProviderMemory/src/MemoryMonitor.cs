@@ -9,6 +9,7 @@ using ESM.AS.Provider.Monitor;
 
 namespace ESM.AS.Provider.Memory
 {
+    using Monitor = System.Threading.Monitor;
     /// <summary>
     /// The class represents a memory monitor object.
     /// The memory monitor object provide collect data by monitor thread.
@@ -245,7 +246,7 @@ namespace ESM.AS.Provider.Memory
                     {
                         MemoryTraceLog.OutputLog(MemType, TraceLog.Trace, "MonitorSetting.MonitorFlag:1");
                         //監視する設定の場合、閾値と比較してアラート送信
-                        AlertMode mode = (MonitorSetting.ReportFlag == 1) ? AlertMode.Persistent : AlertMode.Once;
+                        AlertMode mode = (MonitorSetting.ReportFlag == 1) ? AlertMode.All : AlertMode.EventLogOnly;
 
                         Status.UpdateAndAlert(Size,  MonitorSetting.ThresholdSet.Upper, mode);
                         MemoryTraceLog.OutputLog(MemType, TraceLog.Trace, "Size:{0} ", Size);

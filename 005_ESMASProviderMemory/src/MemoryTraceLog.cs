@@ -112,7 +112,7 @@ namespace ESM.AS.Provider.Memory
                 case DeviceType.Virtual:
                     memoryLog = virtualMemoryLog;
                     break;
-                case DeviceType.Paging:
+                case DeviceType.PageFile:
                     memoryLog = pageFileLog;
                     break;
                 default:

@@ -44,7 +44,7 @@ namespace ESM.AS.Provider.Memory
             // before any WMI access.
             if (memType != DeviceType.Physical &&
                 memType != DeviceType.Virtual &&
-                memType != DeviceType.Paging
+                memType != DeviceType.PageFile
                 )
             {
                 MemoryTraceLog.MethodEnd(memType);
@@ -91,7 +91,7 @@ namespace ESM.AS.Provider.Memory
                             tmpMemSize = tmpMaxSize - (ulong)obj["FreeVirtualMemory"];
                         }
                         break;
-                    case DeviceType.Paging:
+                    case DeviceType.PageFile:
                         foreach (ManagementObject obj in operatingSystem)
                         {
                             tmpMaxSize = (ulong)obj["SizeStoredInPagingFiles"];
