@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +44,22 @@ namespace ESM.Tests
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(root, "eventlog"));
                 dir = root;
+            }
+        }
+
+        /// <summary>
+        /// The entries of the Application event log written by the source, oldest first.
+        /// </summary>
+        public static EventLogEntry[] Events(string source)
+        {
+            Init();
+            if (!EventLog.Exists("Application"))
+            {
+                return new EventLogEntry[0];
+            }
+            using (EventLog log = new EventLog("Application"))
+            {
+                return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == source).ToArray();
             }
         }
     }
