@@ -101,16 +101,39 @@ namespace System.Management.Instrumentation
     /// </summary>
     public class DefaultManagementInstaller : Installer
     {
+        private bool uninstalling;
+
         public override void Install(IDictionary savedState)
         {
+            // Mono's installutil runs Install for /u too, after OnBeforeUninstall, and sets no Context.
+            if (uninstalling)
+            {
+                Uninstall(savedState);
+                return;
+            }
             base.Install(savedState);
-            Wmi.Registration.Add(Context.Parameters["assemblypath"]);
+            Wmi.Registration.Add(AssemblyPath);
         }
 
         public override void Uninstall(IDictionary savedState)
         {
             base.Uninstall(savedState);
-            Wmi.Registration.Remove(Context.Parameters["assemblypath"]);
+            Wmi.Registration.Remove(AssemblyPath);
+        }
+
+        protected override void OnBeforeUninstall(IDictionary savedState)
+        {
+            uninstalling = true;
+            base.OnBeforeUninstall(savedState);
+        }
+
+        private string AssemblyPath
+        {
+            get
+            {
+                return Context != null && Context.Parameters["assemblypath"] != null
+                    ? Context.Parameters["assemblypath"] : GetType().Assembly.Location;
+            }
         }
     }
 }
