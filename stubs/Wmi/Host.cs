@@ -75,6 +75,23 @@ namespace Wmi
             }
         }
 
+        /// <summary>Serves each assembly registered by DefaultManagementInstaller; one that fails to load is logged and skipped.</summary>
+        public void RegisterInstalled()
+        {
+            foreach (string path in Registration.List())
+            {
+                try
+                {
+                    Register(Assembly.LoadFrom(path));
+                    Console.WriteLine("serving {0}", path);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("cannot load {0}: {1}", path, e.Message);
+                }
+            }
+        }
+
         public void Dispose()
         {
             listener.Stop();

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Management;
-using System.Reflection;
 using System.Threading;
 
 namespace Wmi
@@ -77,18 +76,7 @@ namespace Wmi
         private static int Serve()
         {
             Host host = Host.Start(Client.Port);
-            foreach (string path in Registration.List())
-            {
-                try
-                {
-                    host.Register(Assembly.LoadFrom(path));
-                    Console.WriteLine("serving {0}", path);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("cannot load {0}: {1}", path, e.Message);
-                }
-            }
+            host.RegisterInstalled();
             Console.WriteLine("WMI host listening on 127.0.0.1:{0}", host.Port);
             Thread.Sleep(Timeout.Infinite);
             return 0;
