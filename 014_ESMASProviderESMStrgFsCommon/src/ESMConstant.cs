@@ -1,0 +1,4 @@
+// The file-system provider imports this namespace; nothing of it is used.
+namespace ESMConstant
+{
+}
