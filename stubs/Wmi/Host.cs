@@ -62,15 +62,11 @@ namespace Wmi
             {
                 types = e.Types.Where(t => t != null).ToArray();
             }
-            foreach (Type type in types)
+            lock (classes)
             {
-                ManagementEntityAttribute entity = (ManagementEntityAttribute)Attribute.GetCustomAttribute(type, typeof(ManagementEntityAttribute), false);
-                if (entity != null)
+                foreach (Type type in types.Where(t => Entity(t) != null))
                 {
-                    lock (classes)
-                    {
-                        classes[entity.Name ?? type.Name] = type;
-                    }
+                    classes[EntityName(type)] = type;
                 }
             }
         }
@@ -107,36 +103,44 @@ namespace Wmi
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (Exception)
+            catch (SocketException)
             {
                 // The listener was stopped.
             }
         }
 
+        /// <summary>Answers one request: object[] { op, path, method, named values, positional values }.</summary>
         private void Serve(TcpClient client)
         {
-            using (client)
+            try
             {
-                BinaryFormatter formatter = new BinaryFormatter();
-                object[] request = (object[])formatter.Deserialize(client.GetStream());
-                object[] response;
-                try
+                using (client)
                 {
-                    response = new object[] { 0, null, Handle((string)request[0], (string)request[1], (string)request[2],
-                        (Dictionary<string, object>)request[3], (object[])request[4]) };
-                }
-                catch (Exception e)
-                {
-                    while (e is TargetInvocationException && e.InnerException != null)
+                    BinaryFormatter formatter = new BinaryFormatter();
+                    object[] request = (object[])formatter.Deserialize(client.GetStream());
+                    object[] response;
+                    try
                     {
-                        e = e.InnerException;
+                        response = new object[] { 0, null, Handle((string)request[0], (string)request[1], (string)request[2],
+                            (Dictionary<string, object>)request[3], (object[])request[4]) };
                     }
-                    ManagementException me = e as ManagementException;
-                    Console.Error.WriteLine("{0} {1} {2}: {3}", request[0], request[1], request[2], me != null ? e.Message : e.ToString());
-                    response = new object[] { (int)(me != null ? me.ErrorCode : ManagementStatus.Failed),
-                        me != null ? e.Message : e.GetType().Name + ": " + e.Message, null };
+                    catch (Exception e)
+                    {
+                        while (e is TargetInvocationException && e.InnerException != null)
+                        {
+                            e = e.InnerException;
+                        }
+                        ManagementException me = e as ManagementException;
+                        Console.Error.WriteLine("{0} {1} {2}: {3}", request[0], request[1], request[2], me != null ? e.Message : e.ToString());
+                        response = new object[] { (int)(me != null ? me.ErrorCode : ManagementStatus.Failed),
+                            me != null ? e.Message : e.GetType().Name + ": " + e.Message, null };
+                    }
+                    formatter.Serialize(client.GetStream(), response);
                 }
-                formatter.Serialize(client.GetStream(), response);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("connection dropped: {0}", e.Message);
             }
         }
 
@@ -156,94 +160,89 @@ namespace Wmi
                     throw Error(ManagementStatus.InvalidQuery, "Unsupported query: " + path);
                 }
                 string[] selected = query.Groups[1].Value.Split(',').Select(s => s.Trim()).ToArray();
-                Dictionary<string, object>[] all = Enumerate(query.Groups[2].Value);
-                if (selected[0] != "*")
+                Dictionary<string, object>[] all = Enumerate(FindClass(query.Groups[2].Value));
+                foreach (Dictionary<string, object> values in all.Where(v => selected[0] != "*"))
                 {
-                    foreach (Dictionary<string, object> values in all)
+                    foreach (string name in values.Keys.Where(n => !n.StartsWith("__") && !selected.Contains(n, StringComparer.OrdinalIgnoreCase)).ToArray())
                     {
-                        foreach (string name in values.Keys.ToArray())
-                        {
-                            if (!name.StartsWith("__") && !selected.Contains(name, StringComparer.OrdinalIgnoreCase))
-                            {
-                                values.Remove(name);
-                            }
-                        }
+                        values.Remove(name);
                     }
                 }
                 return all;
             }
-
             string className;
             Dictionary<string, string> keys = ParsePath(path, out className);
             Type type = FindClass(className);
             if (op == "enum")
             {
-                return Enumerate(className);
+                return Enumerate(type);
+            }
+            if (keys == null && (op != "invoke" && op != "params"))
+            {
+                throw Error(ManagementStatus.InvalidObjectPath, "No instance in the path: " + path);
+            }
+            if (type.Namespace == "Wmi.Win32")
+            {
+                Dictionary<string, object> found = op == "get" ? Enumerate(type).FirstOrDefault(i => keys.All(k => i.ContainsKey(k.Key) &&
+                    string.Equals(Convert.ToString(i[k.Key], CultureInfo.InvariantCulture), k.Value, StringComparison.OrdinalIgnoreCase))) : null;
+                if (found == null)
+                {
+                    throw Error(op == "get" ? ManagementStatus.NotFound : ManagementStatus.NotSupported, op + " " + path);
+                }
+                return new[] { found };
             }
             if (op == "get" || op == "put")
             {
-                if (keys == null)
-                {
-                    throw Error(ManagementStatus.InvalidObjectPath, "No instance in the path: " + path);
-                }
-                if (type.Namespace == "Wmi.Win32")
-                {
-                    if (op == "put")
-                    {
-                        throw Error(ManagementStatus.NotSupported, className + " cannot be written");
-                    }
-                    return new[] { Win32Instance(type, keys) };
-                }
                 object instance = Bind(type, keys);
-                if (op == "put")
+                foreach (KeyValuePair<string, object> kv in named ?? new Dictionary<string, object>())
                 {
-                    foreach (KeyValuePair<string, object> kv in named ?? new Dictionary<string, object>())
+                    PropertyInfo property = Properties(type).FirstOrDefault(p =>
+                        Is<ManagementConfigurationAttribute>(p) && string.Equals(MemberName(p), kv.Key, StringComparison.OrdinalIgnoreCase));
+                    if (property == null)
                     {
-                        PropertyInfo property = Properties(type).FirstOrDefault(p =>
-                            IsMember<ManagementConfigurationAttribute>(p) && string.Equals(MemberName(p), kv.Key, StringComparison.OrdinalIgnoreCase));
-                        if (property == null)
-                        {
-                            throw Error(ManagementStatus.InvalidParameter, kv.Key + " is not a configuration property of " + className);
-                        }
-                        property.SetValue(instance, ConvertTo(kv.Value, property.PropertyType), null);
+                        throw Error(ManagementStatus.InvalidParameter, kv.Key + " is not a configuration property of " + className);
                     }
+                    property.SetValue(instance, ConvertTo(kv.Value, property.PropertyType), null);
                 }
                 return new[] { Describe(type, instance) };
             }
+            return new[] { Invoke(type, keys, method, op == "params", named, positional) };
+        }
 
+        /// <summary>
+        /// Calls a [ManagementTask] method, static or on the bound instance, with named or positional arguments;
+        /// returns ReturnValue and the out/ref parameters by name, and every argument in __ARGS. "params" lists the in-parameters.
+        /// </summary>
+        private static Dictionary<string, object> Invoke(Type type, Dictionary<string, string> keys, string method,
+            bool listParameters, Dictionary<string, object> named, object[] positional)
+        {
             MethodInfo task = type.GetMethods(Members).FirstOrDefault(m =>
-                IsMember<ManagementTaskAttribute>(m) && string.Equals(MemberName(m), method, StringComparison.OrdinalIgnoreCase));
+                Is<ManagementTaskAttribute>(m) && string.Equals(MemberName(m), method, StringComparison.OrdinalIgnoreCase));
             if (task == null)
             {
-                throw Error(ManagementStatus.InvalidMethod, className + " has no method " + method);
+                throw Error(ManagementStatus.InvalidMethod, EntityName(type) + " has no method " + method);
             }
             ParameterInfo[] parameters = task.GetParameters();
             Dictionary<string, object> result = new Dictionary<string, object>();
-            if (op == "params")
+            if (listParameters)
             {
                 foreach (ParameterInfo p in parameters.Where(p => !p.IsOut))
                 {
                     result[p.Name] = null;
                 }
-                return new[] { result };
+                return result;
             }
-
-            object target = null;
-            if (!task.IsStatic)
+            if (!task.IsStatic && keys == null)
             {
-                if (keys == null)
-                {
-                    throw Error(ManagementStatus.InvalidMethod, method + " is not a static method of " + className);
-                }
-                target = Bind(type, keys);
+                throw Error(ManagementStatus.InvalidMethod, method + " is not a static method of " + EntityName(type));
             }
             object[] args = new object[parameters.Length];
             for (int i = 0; i < parameters.Length; i++)
             {
                 object value = null;
-                if (positional != null)
+                if (positional != null && i < positional.Length)
                 {
-                    value = i < positional.Length ? positional[i] : null;
+                    value = positional[i];
                 }
                 else if (named != null)
                 {
@@ -252,7 +251,7 @@ namespace Wmi
                 Type parameterType = parameters[i].ParameterType;
                 args[i] = ConvertTo(value, parameterType.IsByRef ? parameterType.GetElementType() : parameterType);
             }
-            object returnValue = task.Invoke(target, args);
+            object returnValue = task.Invoke(task.IsStatic ? null : Bind(type, keys), args);
             if (task.ReturnType != typeof(void))
             {
                 result["ReturnValue"] = Plain(returnValue);
@@ -265,14 +264,14 @@ namespace Wmi
                 }
             }
             result["__ARGS"] = args.Select(Plain).ToArray();
-            return new[] { result };
+            return result;
         }
 
         /// <summary>
         /// Splits "[\\server\][namespace:]Class[=@ | .Key=value[,Key="value"]]" into the class name and its keys
         /// (empty for "=@", null for a class path).
         /// </summary>
-        internal static Dictionary<string, string> ParsePath(string path, out string className)
+        private static Dictionary<string, string> ParsePath(string path, out string className)
         {
             Match match = Regex.Match(path ?? "", @"^(?:[^=""]*:)?(\w+)(?:(=@)|\.(.+))?$");
             if (!match.Success)
@@ -292,17 +291,15 @@ namespace Wmi
             return keys;
         }
 
+        /// <summary>A registered provider class, else a Win32 class of this host (Win32/*.cs).</summary>
         private Type FindClass(string className)
         {
             Type type;
             lock (classes)
             {
-                if (classes.TryGetValue(className, out type))
-                {
-                    return type;
-                }
+                classes.TryGetValue(className, out type);
             }
-            type = typeof(Host).Assembly.GetType("Wmi.Win32." + className, false, true);
+            type = type ?? typeof(Host).Assembly.GetType("Wmi.Win32." + className, false, true);
             if (type == null)
             {
                 throw Error(ManagementStatus.InvalidClass, "Invalid class: " + className);
@@ -310,41 +307,36 @@ namespace Wmi
             return type;
         }
 
-        private Dictionary<string, object>[] Enumerate(string className)
+        /// <summary>Every instance: a Win32 class's Instances(), a provider's [ManagementEnumerator], or a singleton's bind.</summary>
+        private static Dictionary<string, object>[] Enumerate(Type type)
         {
-            Type type = FindClass(className);
             if (type.Namespace == "Wmi.Win32")
             {
-                return Win32Instances(type).ToArray();
+                FieldInfo keyField = type.GetField("Keys");
+                string[] keys = keyField != null ? (string[])keyField.GetValue(null) : new string[0];
+                return ((IEnumerable<Dictionary<string, object>>)type.GetMethod("Instances").Invoke(null, null))
+                    .Select(i => Describe(type.Name, i, keys)).ToArray();
             }
-            MethodInfo enumerator = type.GetMethods(Members).FirstOrDefault(m => m.IsStatic && IsMember<ManagementEnumeratorAttribute>(m));
-            IEnumerable instances = enumerator != null
-                ? (IEnumerable)enumerator.Invoke(null, null)
-                : IsSingleton(type) ? new[] { Bind(type, new Dictionary<string, string>()) } : new object[0];
-            List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
-            foreach (object instance in instances ?? new object[0])
-            {
-                result.Add(Describe(type, instance));
-            }
-            return result.ToArray();
+            MethodInfo enumerator = type.GetMethods(Members).FirstOrDefault(m => m.IsStatic && Is<ManagementEnumeratorAttribute>(m));
+            IEnumerable instances = enumerator != null ? (IEnumerable)enumerator.Invoke(null, null)
+                : Entity(type).Singleton ? new[] { Bind(type, new Dictionary<string, string>()) } : null;
+            return (instances ?? new object[0]).Cast<object>().Select(i => Describe(type, i)).ToArray();
         }
 
-        private static bool IsSingleton(Type type)
+        private static ManagementEntityAttribute Entity(Type type)
         {
-            ManagementEntityAttribute entity = (ManagementEntityAttribute)Attribute.GetCustomAttribute(type, typeof(ManagementEntityAttribute), false);
-            return entity != null && entity.Singleton;
+            return (ManagementEntityAttribute)Attribute.GetCustomAttribute(type, typeof(ManagementEntityAttribute), false);
         }
 
         private static string EntityName(Type type)
         {
-            ManagementEntityAttribute entity = (ManagementEntityAttribute)Attribute.GetCustomAttribute(type, typeof(ManagementEntityAttribute), false);
-            return entity != null && entity.Name != null ? entity.Name : type.Name;
+            return Entity(type) != null && Entity(type).Name != null ? Entity(type).Name : type.Name;
         }
 
         /// <summary>Calls the class's [ManagementBind] method with the path's key values, matched by parameter name.</summary>
         private static object Bind(Type type, Dictionary<string, string> keys)
         {
-            MethodInfo bind = type.GetMethods(Members).FirstOrDefault(m => m.IsStatic && IsMember<ManagementBindAttribute>(m));
+            MethodInfo bind = type.GetMethods(Members).FirstOrDefault(m => m.IsStatic && Is<ManagementBindAttribute>(m));
             if (bind == null)
             {
                 throw Error(ManagementStatus.NotSupported, EntityName(type) + " has no [ManagementBind] method");
@@ -374,66 +366,36 @@ namespace Wmi
 
         private static IEnumerable<PropertyInfo> Properties(Type type)
         {
-            return type.GetProperties(Members).Where(p => IsMember<ManagementKeyAttribute>(p) ||
-                IsMember<ManagementProbeAttribute>(p) || IsMember<ManagementConfigurationAttribute>(p));
+            return type.GetProperties(Members).Where(p => Is<ManagementKeyAttribute>(p) ||
+                Is<ManagementProbeAttribute>(p) || Is<ManagementConfigurationAttribute>(p));
         }
 
-        /// <summary>The instance's key, probe and configuration properties, with its relative path.</summary>
+        /// <summary>The instance's key, probe and configuration properties.</summary>
         private static Dictionary<string, object> Describe(Type type, object instance)
         {
-            string className = EntityName(type);
             Dictionary<string, object> values = new Dictionary<string, object>();
-            List<string> keys = new List<string>();
-            values["__CLASS"] = className;
-            values["__RELPATH"] = null;
             foreach (PropertyInfo property in Properties(type))
             {
-                object value = Plain(property.GetValue(instance, null));
-                values[MemberName(property)] = value;
-                if (IsMember<ManagementKeyAttribute>(property))
-                {
-                    keys.Add(MemberName(property) + "=" + (value is string ? "\"" + ((string)value).Replace(@"\", @"\\").Replace("\"", "\\\"") + "\"" : Convert.ToString(value, CultureInfo.InvariantCulture)));
-                }
+                values[MemberName(property)] = Plain(property.GetValue(instance, null));
             }
-            values["__RELPATH"] = className + (keys.Count == 0 ? "=@" : "." + string.Join(",", keys));
+            return Describe(EntityName(type), values, Properties(type).Where(Is<ManagementKeyAttribute>).Select(MemberName).ToArray());
+        }
+
+        /// <summary>Adds __CLASS and __RELPATH (Class=@, or Class.Key=value,Key="text") before the properties.</summary>
+        private static Dictionary<string, object> Describe(string className, Dictionary<string, object> properties, string[] keys)
+        {
+            string path = className + (keys.Length == 0 ? "=@" : "." + string.Join(",", keys.Select(k => k + "=" + (properties[k] is string
+                ? "\"" + ((string)properties[k]).Replace(@"\", @"\\").Replace("\"", "\\\"") + "\""
+                : Convert.ToString(properties[k], CultureInfo.InvariantCulture)))));
+            Dictionary<string, object> values = new Dictionary<string, object> { { "__CLASS", className }, { "__RELPATH", path } };
+            foreach (KeyValuePair<string, object> kv in properties)
+            {
+                values[kv.Key] = kv.Value;
+            }
             return values;
         }
 
-        private static IEnumerable<Dictionary<string, object>> Win32Instances(Type type)
-        {
-            FieldInfo keyField = type.GetField("Keys", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            string[] keys = keyField != null ? (string[])keyField.GetValue(null) : new string[0];
-            foreach (Dictionary<string, object> instance in (IEnumerable<Dictionary<string, object>>)type.GetMethod("Instances").Invoke(null, null))
-            {
-                Dictionary<string, object> values = new Dictionary<string, object>();
-                values["__CLASS"] = type.Name;
-                values["__RELPATH"] = type.Name + (keys.Length == 0 ? "=@"
-                    : "." + string.Join(",", keys.Select(k => k + "=\"" + Convert.ToString(instance[k], CultureInfo.InvariantCulture).Replace(@"\", @"\\") + "\"")));
-                foreach (KeyValuePair<string, object> kv in instance)
-                {
-                    values[kv.Key] = kv.Value;
-                }
-                yield return values;
-            }
-        }
-
-        private static Dictionary<string, object> Win32Instance(Type type, Dictionary<string, string> keys)
-        {
-            Dictionary<string, object>[] all = Win32Instances(type).ToArray();
-            Dictionary<string, object> found = all.FirstOrDefault(i => keys.Count > 0 && keys.All(k =>
-                i.ContainsKey(k.Key) && string.Equals(Convert.ToString(i[k.Key], CultureInfo.InvariantCulture), k.Value, StringComparison.OrdinalIgnoreCase)));
-            if (found == null && keys.Count == 0 && all.Length == 1)
-            {
-                found = all[0];
-            }
-            if (found == null)
-            {
-                throw Error(ManagementStatus.NotFound, "Not found: " + type.Name);
-            }
-            return found;
-        }
-
-        private static bool IsMember<T>(MemberInfo member) where T : Attribute
+        private static bool Is<T>(MemberInfo member) where T : Attribute
         {
             return Attribute.IsDefined(member, typeof(T), true);
         }
@@ -447,30 +409,27 @@ namespace Wmi
         /// <summary>A value as it crosses to the client: enums as their numbers, other unknown types as text.</summary>
         private static object Plain(object value)
         {
-            if (value == null || value is string || value is DateTime || value is TimeSpan)
-            {
-                return value;
-            }
-            if (value is Enum)
-            {
-                return Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
-            }
             Array array = value as Array;
             if (array != null)
             {
                 Type element = array.GetType().GetElementType();
-                Array plain = Array.CreateInstance(element.IsEnum ? Enum.GetUnderlyingType(element) : element.IsPrimitive || element == typeof(string) || element == typeof(DateTime) ? element : typeof(object), array.Length);
+                element = element.IsEnum ? Enum.GetUnderlyingType(element) : element.IsPrimitive || element == typeof(string) ? element : typeof(object);
+                Array plain = Array.CreateInstance(element, array.Length);
                 for (int i = 0; i < array.Length; i++)
                 {
                     plain.SetValue(Plain(array.GetValue(i)), i);
                 }
                 return plain;
             }
-            return value.GetType().IsPrimitive ? value : value.ToString();
+            if (value is Enum)
+            {
+                return Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
+            }
+            return value == null || value is string || value is DateTime || value.GetType().IsPrimitive ? value : value.ToString();
         }
 
         /// <summary>Converts a value from the client (often text from the command line) to a member's type.</summary>
-        internal static object ConvertTo(object value, Type type)
+        private static object ConvertTo(object value, Type type)
         {
             if (value == null)
             {
@@ -494,7 +453,7 @@ namespace Wmi
                 }
                 return array;
             }
-            return Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,5 +1,4 @@
 // Stands in for System.Management.Instrumentation (WMI provider attributes and installer), which Mono's runtime lacks.
-using System;
 using System.Collections;
 using System.Configuration.Install;
 
@@ -11,7 +10,6 @@ namespace System.Management.Instrumentation
     {
         public string Name { get; set; }
         public bool Singleton { get; set; }
-        public bool External { get; set; }
     }
 
     public abstract class ManagementMemberAttribute : Attribute
@@ -62,38 +60,25 @@ namespace System.Management.Instrumentation
 
         public string Scope { get; private set; }
         public ManagementHostingModel HostingModel { get; set; }
-        public string HostingGroup { get; set; }
-        public bool IdentifyLevel { get; set; }
-        public string NamespaceSecurity { get; set; }
-        public string SecurityRestriction { get; set; }
     }
 
     /// <summary>The WMI namespace of an assembly's instrumentation.</summary>
     [AttributeUsage(AttributeTargets.Assembly)]
     public class InstrumentedAttribute : Attribute
     {
-        public InstrumentedAttribute() : this(null) { }
-
-        public InstrumentedAttribute(string namespaceName) : this(namespaceName, null) { }
-
-        public InstrumentedAttribute(string namespaceName, string securityDescriptor)
+        public InstrumentedAttribute(string namespaceName)
         {
             NamespaceName = namespaceName;
-            SecurityDescriptor = securityDescriptor;
         }
 
         public string NamespaceName { get; private set; }
-        public string SecurityDescriptor { get; private set; }
     }
 
     /// <summary>An error raised by provider code; the client receives it as a ManagementException.</summary>
-    [Serializable]
     public class InstrumentationException : Exception
     {
         public InstrumentationException() : base("Instrumentation failure.") { }
         public InstrumentationException(string message) : base(message) { }
-        public InstrumentationException(Exception innerException) : base(innerException.Message, innerException) { }
-        public InstrumentationException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     /// <summary>

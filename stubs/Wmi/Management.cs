@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace System.Management
@@ -24,14 +23,8 @@ namespace System.Management
         InvalidObjectPath = unchecked((int)0x8004103A)
     }
 
-    [Serializable]
     public class ManagementException : SystemException
     {
-        public ManagementException() : this(ManagementStatus.Failed, "Generic failure") { }
-        public ManagementException(string message) : this(ManagementStatus.Failed, message) { }
-        public ManagementException(string message, Exception innerException) : base(message, innerException) { ErrorCode = ManagementStatus.Failed; }
-        protected ManagementException(SerializationInfo info, StreamingContext context) : base(info, context) { }
-
         internal ManagementException(ManagementStatus errorCode, string message) : base(message)
         {
             ErrorCode = errorCode;
@@ -42,7 +35,6 @@ namespace System.Management
 
     public class ManagementPath
     {
-        public ManagementPath() { }
         public ManagementPath(string path) { Path = path; }
         public string Path { get; set; }
         public override string ToString() { return Path; }
@@ -50,16 +42,12 @@ namespace System.Management
 
     public class ManagementScope
     {
-        public ManagementScope() : this(@"root\cimv2") { }
-        public ManagementScope(string path) { Path = new ManagementPath(path); }
-        public ManagementPath Path { get; set; }
-        public bool IsConnected { get; private set; }
-        public void Connect() { IsConnected = true; }
+        /// <summary>The namespace is not looked at: the host finds classes by name alone.</summary>
+        public ManagementScope(string path) { }
     }
 
     public class ObjectQuery
     {
-        public ObjectQuery() { }
         public ObjectQuery(string query) { QueryString = query; }
         public string QueryString { get; set; }
     }
@@ -120,29 +108,16 @@ namespace System.Management
         internal readonly string path;
         private bool fetched;
 
-        public ManagementObject() { }
-
         public ManagementObject(string path)
         {
             this.path = path;
         }
-
-        public ManagementObject(string scopeString, string pathString, ObjectGetOptions options)
-            : this(pathString) { }
-
-        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options)
-            : this(path.Path) { }
 
         internal ManagementObject(Dictionary<string, object> values)
             : base(values)
         {
             path = (string)values["__RELPATH"];
             fetched = true;
-        }
-
-        public ManagementPath Path
-        {
-            get { return new ManagementPath(path); }
         }
 
         internal override void Fetch()
@@ -166,7 +141,7 @@ namespace System.Management
         {
             Wmi.Client.Call("put", path, null, changed, null);
             changed.Clear();
-            return Path;
+            return new ManagementPath(path);
         }
 
         /// <summary>Calls a method with positional arguments; out-parameters are written back into args.</summary>
@@ -185,7 +160,7 @@ namespace System.Management
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
             Dictionary<string, object> result = Wmi.Client.Call("invoke", path, methodName,
-                inParameters == null ? null : inParameters.props, null)[0];
+                inParameters == null ? new Dictionary<string, object>() : inParameters.props, null)[0];
             result.Remove("__ARGS");
             return new ManagementBaseObject(result);
         }
@@ -199,11 +174,8 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        public ManagementClass() { }
         public ManagementClass(string path) : base(path) { }
-        public ManagementClass(ManagementPath path) : base(path.Path) { }
         public ManagementClass(string scope, string path, ObjectGetOptions options) : base(path) { }
-        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(path.Path) { }
 
         public ManagementObjectCollection GetInstances()
         {
@@ -238,18 +210,13 @@ namespace System.Management
 
     public class ManagementObjectSearcher : IDisposable
     {
-        public ManagementObjectSearcher() { }
         public ManagementObjectSearcher(string queryString) : this(null, new ObjectQuery(queryString)) { }
-        public ManagementObjectSearcher(ObjectQuery query) : this(null, query) { }
-        public ManagementObjectSearcher(string scope, string queryString) : this(null, new ObjectQuery(queryString)) { }
 
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
         {
-            Scope = scope ?? new ManagementScope();
             Query = query;
         }
 
-        public ManagementScope Scope { get; set; }
         public ObjectQuery Query { get; set; }
 
         public ManagementObjectCollection Get()
