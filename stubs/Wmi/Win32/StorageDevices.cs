@@ -70,13 +70,13 @@ namespace Wmi.Win32
                     continue;   // no device (loop, zram, dm) or a SCSI disk, listed above
                 }
                 string adapter = Adapter(dir);
-                int port = controllers.FindIndex(c => c.DeviceID == adapter);
+                int port = controllers.FindIndex(c => c.DeviceID == Path.GetFileName(adapter));
                 if (port < 0)
                 {
                     port = controllers.Count;
                     string driver = File.Exists(Path.Combine(adapter, "uevent")) ? File.ReadAllLines(Path.Combine(adapter, "uevent"))
                         .Where(l => l.StartsWith("DRIVER=")).Select(l => l.Substring(7)).FirstOrDefault() : null;
-                    controllers.Add(new Controller { DeviceID = adapter, Name = driver ?? Path.GetFileName(adapter) });
+                    controllers.Add(new Controller { DeviceID = Path.GetFileName(adapter), Name = driver ?? Path.GetFileName(adapter) });
                 }
                 Device device = new Device { Port = port, Lun = devices.Count(d => d.Port == port), Vendor = Read(dir, "vendor"), Model = Read(dir, "model"),
                     Revision = Read(dir, "firmware_rev"), Serial = Read(block, "serial") + Read(dir, "serial"), Disk = Path.GetFileName(block), Path = block };
