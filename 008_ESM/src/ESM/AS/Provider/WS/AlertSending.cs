@@ -281,16 +281,16 @@ namespace ESM.AS.Provider.WS
                 bool result = alert.ReportEvent(true, true, true);
                 if (result == false)
                 {
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "Failure to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16) + " [ErrorCode]:0x" + String.Format("{0:X2}", alert.ErrorCode));
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Failure to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16) + " [ErrorCode]:0x" + String.Format("{0:X2}", alert.ErrorCode));
                     return;
                 }
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to alert sending.");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to alert sending.");
                 return;
             }
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_DEBUG, "Success to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16));
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Success to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16));
         }
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message);
                 return null;
             }
             finally
@@ -358,19 +358,19 @@ namespace ESM.AS.Provider.WS
                 fileInfo.Refresh();
                 if (!fileInfo.Exists)
                 {
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "Alert infomation is not found.");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Alert infomation is not found.");
                     return false;
                 }
                 else if (ALERT_FILE_SIZE_LIMIT <= fileInfo.Length)
                 {
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "Alert infomation is not correct.");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Alert infomation is not correct.");
                     return false;
                 }
                 return true;
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to get alert information");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to get alert information");
                 return false;
             }            
         }

@@ -102,12 +102,12 @@ namespace ESM.AS.Provider.WS
         /// </summary>
         static ESM_FanSensor()
         {
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_INIT, "Fan sensor information initialization starts");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Fan sensor information initialization starts");
             // The instance list is built once, when the type is first used. A failure to read the
             // registry in Initialize leaves the list empty without raising an error.
             Initialize();
             UpdateInstance();
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_INIT, "Fan sensor information initialization ends");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Fan sensor information initialization ends");
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace ESM.AS.Provider.WS
             int sensorID)
             : base(name, sensorType, detailSensorType, isShutdown, ioControlCode, sensorNumber, sensorID)
         {
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, name + "(" + sensorType + ") is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, name + "(" + sensorType + ") is created");
             // This reassigns the static fields, so creating any instance through this constructor
             // replaces the shared registry and driver accessors for all fan sensors.
             registryUtil = RegistryUtil.GetInstace();
@@ -178,7 +178,7 @@ namespace ESM.AS.Provider.WS
             int tuning)
             : base(name, sensorType, detailSensorType, isShutdown, ioControlCode, sensorNumber, sensorID)
         {
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, "TemperatureSensor [" + name + "] is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "TemperatureSensor [" + name + "] is created");
             // These static fields are shared by every fan sensor. Constructing one through this
             // overload changes which accessor all later updates use.
             registryUtil = registry;
@@ -196,11 +196,11 @@ namespace ESM.AS.Provider.WS
         {
             if (ESM_SensorConfig.IsMonitoring())
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_DEBUG, "Destructor of " + Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Destructor of " + Name + " is called");
             }
             else
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_INIT, "Destructor of " + Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Destructor of " + Name + " is called");
             }
         }
         #endregion
@@ -242,7 +242,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to get action of " + name);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to get action of " + name);
                 return null;
             }
         }
@@ -283,7 +283,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to create fan sensor instance.");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to create fan sensor instance.");
                 return;
             }
 
@@ -335,7 +335,7 @@ namespace ESM.AS.Provider.WS
             //ドライバからデータを取得した際に1度でもステータスが変化していればtrueにする
             bool readSuccessStatus = false;
             IntPtr handleFile = Win32ApiAccessor.INVALID_HANDLE_VALUE;
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, "Fan sensor update thread starts.");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Fan sensor update thread starts.");
 
             // A single lock covers the whole cycle of reading, removing, waiting and sending. The
             // WMI calls and any other callers therefore never overlap, but each one can hold the
@@ -350,7 +350,7 @@ namespace ESM.AS.Provider.WS
                     //INVALID_HANDLE_VALUEが格納されている場合は処理を抜ける
                     if (Win32ApiAccessor.INVALID_HANDLE_VALUE == handleFile)
                     {
-                        log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "INVALID_HANDLE_VALUE is returned from Fan device.", ref updateInstanceLogLimit);
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "INVALID_HANDLE_VALUE is returned from Fan device.", ref updateInstanceLogLimit);
                         return;
                     }
 
@@ -375,7 +375,7 @@ namespace ESM.AS.Provider.WS
                     {
                         if (false == FanSensorData[i].IsImplemented)
                         {
-                            log.OutputLog(SoftWareInfomation.LOG_LEVEL_DEBUG, "SensorID:" + FanSensorData[i].sensorID + " is removed from Monitoring target.");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "SensorID:" + FanSensorData[i].sensorID + " is removed from Monitoring target.");
                             FanSensorData.Remove(FanSensorData[i]);
                         }
                     }
@@ -397,7 +397,7 @@ namespace ESM.AS.Provider.WS
                 }
                 catch (Exception e)
                 {
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message, ref updateInstanceLogLimit);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message, ref updateInstanceLogLimit);
                 }
                 finally
                 {
@@ -411,10 +411,10 @@ namespace ESM.AS.Provider.WS
                         }
                         catch (Exception e)
                         {
-                            log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to close handle file of Fan sensor");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to close handle file of Fan sensor");
                         }
                     }
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, "Fan sensor update is finished.");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Fan sensor update is finished.");
                 }
             }
         }
@@ -495,7 +495,7 @@ namespace ESM.AS.Provider.WS
                 // the status also becomes Unknown.
                 if (tuning == 0)
                 {
-                    log.OutputLog(SoftWareInfomation.LOG_LEVEL_WARN, "Tuning value is not found. [SensorID]:" + sensorID);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.WARN, "Tuning value is not found. [SensorID]:" + sensorID);
                     return UNKNOWN;
                 }
                 //現在値取得のためにドライバへ対してRASからデータを取得するように指示を出す
@@ -513,12 +513,12 @@ namespace ESM.AS.Provider.WS
             }
             catch (IoControlException e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "IoControl is error. Cannot get CurrentReaing value [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "IoControl is error. Cannot get CurrentReaing value [SensorID]:" + sensorID);
                 throw e;
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Cannot get CurrentReaing value [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Cannot get CurrentReaing value [SensorID]:" + sensorID);
                 throw e;
             }
         }
@@ -560,12 +560,12 @@ namespace ESM.AS.Provider.WS
             catch (IoControlException)
             {
                 InitThresholdValue();
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "IoControlException occurs. Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "IoControlException occurs. Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
             }
             catch (Exception e)
             {
                 InitThresholdValue();
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
             }
         }
 

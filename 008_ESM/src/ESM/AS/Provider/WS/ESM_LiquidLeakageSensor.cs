@@ -118,7 +118,7 @@ namespace ESM.AS.Provider.WS
 
             // The registry and driver accessors are assigned first because Initialize and
             // UpdateInstance both use them.
-            log.OutputLog((uint)EsmTrace.Level.DEBUG, "LiquidLeakage sensor information initialization starts");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "LiquidLeakage sensor information initialization starts");
 
             // Initializing
             Initialize();
@@ -126,7 +126,7 @@ namespace ESM.AS.Provider.WS
             // This first pass reads every sensor once, so sensors the driver reports as not
             // implemented are dropped before any client enumerates them.
             UpdateInstance();
-            log.OutputLog((uint)EsmTrace.Level.DEBUG, "LiquidLeakage sensor information initialization ends");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "LiquidLeakage sensor information initialization ends");
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace ESM.AS.Provider.WS
         {
 
             // create instance log output
-            log.OutputLog((uint)EsmTrace.Level.TRACE, name + "(" + sensorType + ") is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, name + "(" + sensorType + ") is created");
 
             // These are static fields, so every instance created here resets the shared accessors
             // for all sensors of this type.
@@ -184,11 +184,11 @@ namespace ESM.AS.Provider.WS
             // otherwise.
             if (ESM_SensorConfig.IsMonitoring())
             {
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Destructor of " + this.Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Destructor of " + this.Name + " is called");
             }
             else
             {
-                log.OutputLog((uint)EsmTrace.Level.DEBUG, "Destructor of " + this.Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Destructor of " + this.Name + " is called");
             }
         }
 
@@ -235,7 +235,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception ex)
             {
-                log.OutputLog((uint)EsmTrace.Level.ERROR, ex.Message + " Failure to get action of " + name);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, ex.Message + " Failure to get action of " + name);
                 return null;
             }
         }
@@ -248,7 +248,7 @@ namespace ESM.AS.Provider.WS
             // The device is opened and closed on every update, so no handle is kept between calls.
             bool isSensorStatusChanged = false;
             IntPtr handleFile = Win32ApiAccessor.INVALID_HANDLE_VALUE;
-            log.OutputLog((uint)EsmTrace.Level.TRACE, "Liquid leakage sensor update starts.");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Liquid leakage sensor update starts.");
             // The lock serializes WMI requests and monitoring threads, which would otherwise read
             // the device and change the list at the same time.
             lock (syncObject)
@@ -260,7 +260,7 @@ namespace ESM.AS.Provider.WS
                     {
                         // Errors go through updateInstanceLogLimit so repeated failures on each
                         // sampling cycle don't flood the log.
-                        log.OutputLog((uint)EsmTrace.Level.ERROR, "INVALID_HANDLE_VALUE is returned from Water device.", ref updateInstanceLogLimit);
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "INVALID_HANDLE_VALUE is returned from Water device.", ref updateInstanceLogLimit);
                         return;
                     }
                     for (int i = 0; i < LiquidLeakageSensorData.Count; i++)
@@ -277,7 +277,7 @@ namespace ESM.AS.Provider.WS
                     {
                         if (!LiquidLeakageSensorData[index].IsImplemented)
                         {
-                            log.OutputLog((uint)EsmTrace.Level.INFO, "SensorID:" + liquidLeakageSensorData[index].sensorID + " is removed from Monitoring target.");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "SensorID:" + liquidLeakageSensorData[index].sensorID + " is removed from Monitoring target.");
                             LiquidLeakageSensorData.Remove(liquidLeakageSensorData[index]);
                         }
                     }
@@ -297,7 +297,7 @@ namespace ESM.AS.Provider.WS
                 }
                 catch (Exception ex)
                 {
-                    log.OutputLog((uint)EsmTrace.Level.ERROR, ex.Message, ref updateInstanceLogLimit);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, ex.Message, ref updateInstanceLogLimit);
                 }
                 finally
                 {
@@ -311,10 +311,10 @@ namespace ESM.AS.Provider.WS
                         }
                         catch (Exception ex)
                         {
-                            log.OutputLog((uint)EsmTrace.Level.ERROR, ex.Message + " Failure to close handle file of LiquidLeakage sensor");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, ex.Message + " Failure to close handle file of LiquidLeakage sensor");
                         }
                     }
-                    log.OutputLog((uint)EsmTrace.Level.TRACE, "Liquid leakage sensor update is finished.");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Liquid leakage sensor update is finished.");
                 }
             }
         }
@@ -355,13 +355,13 @@ namespace ESM.AS.Provider.WS
                 waitTime = registryUtil.ObtainWaitTime();
                 if (ESM_Sensor.UNKNOWN == numberOfSensor || ESM_Sensor.UNKNOWN == offset)
                 {
-                    log.OutputLog((uint)EsmTrace.Level.ERROR, " Basic information of LiquidLeakage sensor is nothing");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, " Basic information of LiquidLeakage sensor is nothing");
                     return;
                 }
             }
             catch (Exception ex)
             {
-                log.OutputLog((uint)EsmTrace.Level.ERROR, ex.Message + " Failure to create LiquidLeakage sensor instance");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, ex.Message + " Failure to create LiquidLeakage sensor instance");
                 return;
             }
 

@@ -601,7 +601,7 @@ namespace ESM.AS.Provider.WS
                 //センサーの値を取得し、正常、異常の判定を行い、stateに格納する
                 currentReading = ObtainCurrentReading(handleFile);
                 currentStatus = ObtainCurrentStatus(lastStatus);
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, "Success to update SensorID:" + sensorID + "(" + sensorType + ")");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Success to update SensorID:" + sensorID + "(" + sensorType + ")");
                 return true;
             }
             catch (SensorIsNotImplementedException)
@@ -611,21 +611,21 @@ namespace ESM.AS.Provider.WS
                 IsImplemented = false;
                 currentReading = UNKNOWN;
                 currentStatus = SensorStatus.Unknown;
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_DEBUG, "Failure to update value SensorID:" + sensorID + ". Target sensor is not implemened.");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Failure to update value SensorID:" + sensorID + ". Target sensor is not implemened.");
                 return false;
             }
             catch (IoControlException)
             {
                 currentReading = UNKNOWN;
                 currentStatus = SensorStatus.Unknown;
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, "IoControl Error occurs. Failure to update value of SensorID:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "IoControl Error occurs. Failure to update value of SensorID:" + sensorID);
                 return false;
             }
             catch (Exception e)
             {
                 currentReading = UNKNOWN;
                 currentStatus = SensorStatus.Unknown;
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to update SensorID:" + sensorID + "(" + sensorType + ")", ref updateLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to update SensorID:" + sensorID + "(" + sensorType + ")", ref updateLogLimit);
                 return false;
             }
         }
@@ -693,7 +693,7 @@ namespace ESM.AS.Provider.WS
             {
                 currentReading = UNKNOWN;
                 currentStatus = SensorStatus.Unknown;
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to Verify status change at " + Name + "(" + sensorType + ")");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to Verify status change at " + Name + "(" + sensorType + ")");
                 return false;
             }
             return true;
@@ -750,7 +750,7 @@ namespace ESM.AS.Provider.WS
                     return i + 1;
                 }
             }
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_WARN, "This ioControlCode is not support :0x" + ioControlCode.ToString("X"));
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.WARN, "This ioControlCode is not support :0x" + ioControlCode.ToString("X"));
             return UNKNOWN;
         }
 
@@ -760,7 +760,7 @@ namespace ESM.AS.Provider.WS
         /// </summary>
         protected bool SendAlert()
         {
-            log.OutputLog(SoftWareInfomation.LOG_LEVEL_DEBUG, Name + " status is changed :" + lastStatus + " -> " + currentStatus);
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, Name + " status is changed :" + lastStatus + " -> " + currentStatus);
             //異常検出機能On/Offチェック
             if (!ESM.AS.Provider.WS.Monitoring.IsEnable)
             {
@@ -771,7 +771,7 @@ namespace ESM.AS.Provider.WS
             // toward it one level at a time would loop almost without end.
             if (CurrentStatus == SensorStatus.Unknown)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_TRACE, "Can not create alert information due to current status is unknown");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Can not create alert information due to current status is unknown");
                 return false;
             }
             try
@@ -816,7 +816,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog(SoftWareInfomation.LOG_LEVEL_ERROR, e.Message + " Failure to send alert information of " + Name, ref sendAlertLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to send alert information of " + Name, ref sendAlertLogLimit);
             }
             return true;
         }

@@ -181,12 +181,12 @@ namespace ESM.AS.Provider.WS
             // The DLL directory is set before CreateInstance, which reads the sampling times.
             win32Accessor.InitDLLDirectory();
 
-            log.OutputLog((uint)EsmTrace.Level.DEBUG, "SensorConfig information initialization starts");
+            log.OutputLog((uint)LogLevel.DEBUG, "SensorConfig information initialization starts");
 
             // create instance
             CreateInstance();
 
-            log.OutputLog((uint)EsmTrace.Level.DEBUG, "SensorConfig information initialization ends");
+            log.OutputLog((uint)LogLevel.DEBUG, "SensorConfig information initialization ends");
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace ESM.AS.Provider.WS
         /// </summary>
         ~ESM_SensorConfig()
         {
-            log.OutputLog((uint)EsmTrace.Level.INFO, "ESM_SensorConfig destructor is called");
+            log.OutputLog((uint)LogLevel.INFO, "ESM_SensorConfig destructor is called");
             QuitMonitoringThread();
         }
         #endregion
@@ -232,12 +232,12 @@ namespace ESM.AS.Provider.WS
         {
             lock (syncObject)
             {
-                log.OutputLog((uint)EsmTrace.Level.INFO, "-------------------ServiceMode Restart---------------------");
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Service mode setup starts");
+                log.OutputLog((uint)LogLevel.INFO, "-------------------ServiceMode Restart---------------------");
+                log.OutputLog((uint)LogLevel.INFO, "Service mode setup starts");
 
                 if (Monitoring.IsEnable)
                 {
-                    log.OutputLog((uint)EsmTrace.Level.INFO, "Service mode has already started");
+                    log.OutputLog((uint)LogLevel.INFO, "Service mode has already started");
                     // Failure is uint.MaxValue, which has the same value as WmiReturnCode.FAILURE.
                     return uint.MaxValue;
                 }
@@ -268,7 +268,7 @@ namespace ESM.AS.Provider.WS
                     monitorningThread.Add(StartMonitorning(ESM_Sensor.SensorType.LiquidLeak));
                 }
 
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Success to start Monitoring thread");
+                log.OutputLog((uint)LogLevel.INFO, "Success to start Monitoring thread");
                 return WmiReturnCode.SUCCESS;
             }
         }
@@ -283,16 +283,16 @@ namespace ESM.AS.Provider.WS
             uint ret = WmiReturnCode.SUCCESS;
             lock (syncObject)
             {
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Monitoring thred stop called");
+                log.OutputLog((uint)LogLevel.INFO, "Monitoring thred stop called");
                 if (!Monitoring.IsEnable)
                 {
-                    log.OutputLog((uint)EsmTrace.Level.INFO, "This provider mode is already Non-Service mode");
+                    log.OutputLog((uint)LogLevel.INFO, "This provider mode is already Non-Service mode");
                     return uint.MaxValue;
                 }
 
                 // OR-ing with SUCCESS (0) just passes on FAILURE if any thread failed to stop.
                 ret |= ESM_SensorConfig.QuitMonitoringThread();
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Success to stop Monitoring thred");
+                log.OutputLog((uint)LogLevel.INFO, "Success to stop Monitoring thred");
                 // The flag is cleared even when some threads did not stop in time.
                 Monitoring.IsEnable = false;
                 return ret;
@@ -314,7 +314,7 @@ namespace ESM.AS.Provider.WS
             if (ret)
             {
                 ReloadMonitoringSetting();
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Success to update monitoring setting. [sensorID]:" + sensorID);
+                log.OutputLog((uint)LogLevel.INFO, "Success to update monitoring setting. [sensorID]:" + sensorID);
                 return WmiReturnCode.SUCCESS;
             }
             return uint.MaxValue;
@@ -335,7 +335,7 @@ namespace ESM.AS.Provider.WS
                 // Only fan and voltage sensors reload shutdown settings; leak sensors always keep
                 // shutdown set to true.
                 ReloadShutdownSetting();
-                log.OutputLog((uint)EsmTrace.Level.INFO, "Success to update shutdown setting. sensorID:" + sensorID);
+                log.OutputLog((uint)LogLevel.INFO, "Success to update shutdown setting. sensorID:" + sensorID);
                 return WmiReturnCode.SUCCESS;
             }
             return uint.MaxValue;
@@ -433,13 +433,13 @@ namespace ESM.AS.Provider.WS
         /// <returns>Thread instance</returns>
         private static Thread StartMonitorning(ESM_Sensor.SensorType sensorType)
         {
-            log.OutputLog((uint)EsmTrace.Level.DEBUG, "Create Monitoring thread of " + sensorType + " sensor");
+            log.OutputLog((uint)LogLevel.DEBUG, "Create Monitoring thread of " + sensorType + " sensor");
             Monitoring monitorning = new Monitoring(sensorType);
             Thread thread = new Thread(monitorning.MonitorSensorStatus);
             thread.Start();
             // The name is set after Start, so the thread has no name when it begins running.
             thread.Name = sensorType.ToString();
-            log.OutputLog((uint)EsmTrace.Level.INFO, thread.Name + Message.MESSAGE_MONITORNING_START);
+            log.OutputLog((uint)LogLevel.INFO, thread.Name + Message.MESSAGE_MONITORNING_START);
             return thread;
         }
 
@@ -458,7 +458,7 @@ namespace ESM.AS.Provider.WS
                 // wait for thread ending
                 if (!thread.Join(5000))
                 {
-                    log.OutputLog((uint)EsmTrace.Level.ERROR, "Can not stop " + thread.Name + " monitoring thread");
+                    log.OutputLog((uint)LogLevel.ERROR, "Can not stop " + thread.Name + " monitoring thread");
                     ret = WmiReturnCode.FAILURE;
                 }
             }

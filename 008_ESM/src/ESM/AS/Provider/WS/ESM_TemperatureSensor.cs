@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Management.Instrumentation;
-using ESMAlert;
 
 namespace ESM.AS.Provider.WS
 {
@@ -131,7 +130,7 @@ namespace ESM.AS.Provider.WS
             registryUtil = RegistryUtil.GetInstace();
             rasDriver    = Win32ApiAccessor.GetInstace();
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Temperature sensor information initialization starts");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Temperature sensor information initialization starts");
 
             Initialize();
 
@@ -139,7 +138,7 @@ namespace ESM.AS.Provider.WS
             // removed sensors pruned.
             UpdateInstance();
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Temperature sensor information initialization ends");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Temperature sensor information initialization ends");
         }
 
         /// <summary>
@@ -153,7 +152,7 @@ namespace ESM.AS.Provider.WS
         private ESM_TemperatureSensor(string name, SensorType sensorType, DetailSensorType detailSensorType, bool isShutdown, uint ioControlCode, int sensorNumber, int sensorID)
             : base(name, sensorType, detailSensorType, isShutdown, ioControlCode, sensorNumber, sensorID)
         {
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, name + "(" + sensorType + ") is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, name + "(" + sensorType + ") is created");
 
             // The ID passed in is replaced by the current list count, taken before this instance
             // is added. The first sensor gets 0, the second 1, and so on, whatever registry index
@@ -183,7 +182,7 @@ namespace ESM.AS.Provider.WS
                     sensorNumber                                ,
                     sensorID )
         {
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "TemperatureSensor: " + name + " is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "TemperatureSensor: " + name + " is created");
             // These are static fields, so a test instance replaces the registry and driver
             // accessors for every temperature sensor.
             registryUtil = registry;
@@ -206,11 +205,11 @@ namespace ESM.AS.Provider.WS
             {
                 // Finalizers run on the finalizer thread, so this logging happens outside the
                 // update lock.
-                log.OutputLog((uint)TraceLogWS.LogLevel.Debug, "Destructor of "+ Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Destructor of "+ Name + " is called");
             }
             else
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Destructor of " + Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Destructor of " + Name + " is called");
             }
         }
 
@@ -252,7 +251,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message + " Failure to get action of " + name);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to get action of " + name);
             }
 
             return null;
@@ -301,7 +300,7 @@ namespace ESM.AS.Provider.WS
             }
             catch(Exception exception)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, exception.Message + " Failure to create temperature sensor instance");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exception.Message + " Failure to create temperature sensor instance");
                 // If the count or offset cannot be read, the list stays empty and every later
                 // query returns no sensors.
                 return;
@@ -362,7 +361,7 @@ namespace ESM.AS.Provider.WS
             bool isNeedSendAlert = false;
             IntPtr handleFile = Win32ApiAccessor.INVALID_HANDLE_VALUE;
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "Temperature sensor update starts.");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Temperature sensor update starts.");
 
             // 排他処理
             lock (ESM_TemperatureSensor.syncObject)
@@ -373,7 +372,7 @@ namespace ESM.AS.Provider.WS
                     // デバイスがオープンできない場合はエラーログを出力して処理終了
                     if (Win32ApiAccessor.INVALID_HANDLE_VALUE == handleFile)
                     {
-                        log.OutputLog((uint)TraceLogWS.LogLevel.Error, "INVALID_HANDLE_VALUE is returned from Temperature device.", ref updateInstanceLogLimit); 
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "INVALID_HANDLE_VALUE is returned from Temperature device.", ref updateInstanceLogLimit); 
                         // Returning here still runs the finally block. The handle is invalid, so
                         // no close is attempted and only the trace line is written.
                         return;
@@ -398,7 +397,7 @@ namespace ESM.AS.Provider.WS
                     {
                         if( false == TemperatureSensorData[i].IsImplemented )
                         {
-                            log.OutputLog((uint)TraceLogWS.LogLevel.Debug, "SensorID:" + TemperatureSensorData[i].sensorID + " is removed from Monitoring target.");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "SensorID:" + TemperatureSensorData[i].sensorID + " is removed from Monitoring target.");
                             TemperatureSensorData.Remove( TemperatureSensorData[i] );
                         }
                     }
@@ -428,7 +427,7 @@ namespace ESM.AS.Provider.WS
                 {
                     // One failing sensor aborts the rest of this pass. Log output is throttled
                     // through updateInstanceLogLimit.
-                    log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message, ref updateInstanceLogLimit); 
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message, ref updateInstanceLogLimit); 
                 }
                 finally
                 {
@@ -443,11 +442,11 @@ namespace ESM.AS.Provider.WS
                         }
                         catch (Exception e)
                         {
-                            log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message + " Failure to close handle file of Temperature sensor"); 
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to close handle file of Temperature sensor"); 
                         }
                     }
 
-                    log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "Temperature sensor update is finished."); 
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Temperature sensor update is finished."); 
                 }
             }
         }
@@ -678,7 +677,7 @@ namespace ESM.AS.Provider.WS
             }
             else if (IsThresholdUnknown( detailSensorType ))
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Status check is not executed due to threshold value of " + Name + " not found");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Status check is not executed due to threshold value of " + Name + " not found");
                 return SensorStatus.Unknown;
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Management.Instrumentation;
-using ESMAlert;
 
 namespace ESM.AS.Provider.WS
 {
@@ -172,13 +171,13 @@ namespace ESM.AS.Provider.WS
             registryUtil = RegistryUtil.GetInstace();
             rasDriver    = Win32ApiAccessor.GetInstace();
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Voltage sensor information initialization starts");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Voltage sensor information initialization starts");
 
             Initialize();
 
             UpdateInstance();
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Voltage sensor information initialization ends");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Voltage sensor information initialization ends");
         }
 
         /// <summary>
@@ -192,7 +191,7 @@ namespace ESM.AS.Provider.WS
         private ESM_VoltageSensor(string name, SensorType sensorType, DetailSensorType detailSensorType, bool isShutdown, uint ioControlCode, int sensorNumber, int sensorID)
             : base(name, sensorType, detailSensorType, isShutdown, ioControlCode, sensorNumber, sensorID)
         {
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, name + "(" + sensorType + ") is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, name + "(" + sensorType + ") is created");
             // These are static fields, so each new instance reassigns them for the whole class,
             // including any accessors set by the test constructor.
             registryUtil = RegistryUtil.GetInstace();
@@ -229,7 +228,7 @@ namespace ESM.AS.Provider.WS
                     sensorNumber    ,
                     sensorID )
         {
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "VoltageSensor: " + name + " is created");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "VoltageSensor: " + name + " is created");
             registryUtil = registry;
             rasDriver = win32Api;
 
@@ -251,11 +250,11 @@ namespace ESM.AS.Provider.WS
             // 監視モードの場合はログ出力しない
             if (ESM_SensorConfig.IsMonitoring())
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Debug, "Destructor of "+ Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Destructor of "+ Name + " is called");
             }
             else
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Info, "Destructor of " + Name + " is called");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Destructor of " + Name + " is called");
             }
         }
         /// <summary>
@@ -295,7 +294,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message + " Failure to get action of " + name);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to get action of " + name);
             }
 
             return null;
@@ -346,7 +345,7 @@ namespace ESM.AS.Provider.WS
             }
             catch(Exception exception)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, exception.Message + " Failure to create Voltage sensor instance");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exception.Message + " Failure to create Voltage sensor instance");
                 // A failed count, offset or wait-time read leaves the list empty.
                 return;
             }
@@ -405,7 +404,7 @@ namespace ESM.AS.Provider.WS
             bool isNeedSendAlert = false;
             IntPtr handleFile = Win32ApiAccessor.INVALID_HANDLE_VALUE;
 
-            log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "Voltage sensor update starts");
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Voltage sensor update starts");
 
             // 排他処理
             lock (ESM_VoltageSensor.syncObject)
@@ -418,7 +417,7 @@ namespace ESM.AS.Provider.WS
                     // デバイスがオープンできない場合はエラーログを出力して処理終了
                     if (Win32ApiAccessor.INVALID_HANDLE_VALUE == handleFile)
                     {
-                        log.OutputLog((uint)TraceLogWS.LogLevel.Error, "INVALID_HANDLE_VALUE is returned from Voltage device.", ref updateInstanceLogLimit); 
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "INVALID_HANDLE_VALUE is returned from Voltage device.", ref updateInstanceLogLimit); 
                         // The finally block still runs. It skips the close because the handle is
                         // invalid.
                         return;
@@ -457,7 +456,7 @@ namespace ESM.AS.Provider.WS
                     {
                         if( false == VoltageSensorData[i].IsImplemented )
                         {
-                            log.OutputLog((uint)TraceLogWS.LogLevel.Debug, "SensorID:" + VoltageSensorData[i].sensorID + " is removed from Monitoring target.");
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "SensorID:" + VoltageSensorData[i].sensorID + " is removed from Monitoring target.");
                             VoltageSensorData.Remove( VoltageSensorData[i] );
                         }
                     }
@@ -484,7 +483,7 @@ namespace ESM.AS.Provider.WS
                 }
                 catch (Exception e)
                 {
-                    log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message, ref updateInstanceLogLimit); 
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message, ref updateInstanceLogLimit); 
                 }
                 finally
                 {
@@ -499,11 +498,11 @@ namespace ESM.AS.Provider.WS
                         }
                         catch (Exception e)
                         {
-                            log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message + " Failure to close handle file of Voltage sensor"); 
+                            log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to close handle file of Voltage sensor"); 
                         }
                     }
 
-                    log.OutputLog((uint)TraceLogWS.LogLevel.Trace, "Voltage sensor update is finished."); 
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Voltage sensor update is finished."); 
                 }
             }
         }
@@ -596,7 +595,7 @@ namespace ESM.AS.Provider.WS
             // reported as UNKNOWN and the driver is not queried.
             if(this.multiplication == 0)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Warn, " Multipliaction is not found. [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.WARN, " Multipliaction is not found. [SensorID]:" + sensorID);
                 return UNKNOWN;
             }
 
@@ -618,12 +617,12 @@ namespace ESM.AS.Provider.WS
             }
             catch (IoControlException ioException)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, "IoControl is error. Cannot get CurrentReaing value [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "IoControl is error. Cannot get CurrentReaing value [SensorID]:" + sensorID);
                 throw ioException;
             }
             catch (Exception e)
             {
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message +" Cannot get CurrentReaing value [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message +" Cannot get CurrentReaing value [SensorID]:" + sensorID);
                 throw e;
             }
         }
@@ -710,12 +709,12 @@ namespace ESM.AS.Provider.WS
             catch (IoControlException)
             {
                 InitThresholdValue();
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, "IoControlException occurs. Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "IoControlException occurs. Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
             }
             catch (Exception e)
             {
                 InitThresholdValue();
-                log.OutputLog((uint)TraceLogWS.LogLevel.Error, e.Message + " Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to update threshold value [SensorID]:" + sensorID, ref updateThresholdLogLimit);
             }
         }
     }

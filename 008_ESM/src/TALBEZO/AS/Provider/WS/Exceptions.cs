@@ -1,6 +1,6 @@
 using System;
 
-namespace TALBEZO.AS.Provider.WS
+namespace ESM.AS.Provider.WS
 {
     /// <summary>
     /// File handle 이 닫혀있거나 해제되어 있어서, Not Used 인 경우에 발생하는 예외
