@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Globalization;
 using ESM.AS.Common;
+using TraceLog = ESM.AS.Common.TraceLog;
 
 namespace ESM.AS.Service.ESMCommonService.Fallback
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using ESM.AS.Common;
+using TraceLog = ESM.AS.Common.TraceLog;
 
 namespace ESM.AS.Service.ESMCommonService.Fallback
 {
