@@ -1,3 +1,5 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo( "ESM.Tests" )]
+
 namespace ESM.AS.Service.ESMCommonService.ServiceMain
 {
     using ESM.AS.Common.TraceLog;
