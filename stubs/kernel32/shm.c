@@ -45,6 +45,8 @@ static struct view *views;
 static struct mapping *mappings;
 static pthread_mutex_t views_lock = PTHREAD_MUTEX_INITIALIZER;
 
+int CloseHandle(void *handle);
+
 static int fail(unsigned int error)
 {
     last_error = error;
@@ -216,6 +218,15 @@ int UnmapViewOfFile(const void *address)
     free(view);
     last_error = 0;
     return 1;
+}
+
+/* Windows closes a process's handles when it ends; sections left open at exit are closed here. */
+__attribute__((destructor)) static void close_mappings(void)
+{
+    while (mappings != NULL)
+    {
+        CloseHandle((void *)(intptr_t)mappings->fd);
+    }
 }
 
 int CloseHandle(void *handle)
