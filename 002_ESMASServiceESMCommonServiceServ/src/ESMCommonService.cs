@@ -163,9 +163,10 @@ namespace ESM.AS.Service.ESMCommonService.ServiceMain
                 LogUtil.Logger.OutputLog( result == 0 ? TraceLog.Information : TraceLog.Error, "{0}.{1} returned {2}.", className, methodName, result );
                 return result == 0;
             }
-            catch ( ManagementException e )
+            catch ( Exception e )
             {
-                LogUtil.Logger.OutputLog( TraceLog.Error, "{0}.{1} failed. {2}", className, methodName, e.Message );
+                // A failure of WMI or of the provider host counts as a failed call; the service keeps running.
+                LogUtil.Logger.OutputLog( TraceLog.Error, "{0}.{1} failed. {2}: {3}", className, methodName, e.GetType().Name, e.Message );
                 return false;
             }
         }
