@@ -21,10 +21,10 @@ namespace ESM.Tests
             using (Host.Start(0, typeof(ESM_GeneralInformation).Assembly))
             {
                 installer.Install(new Hashtable());
-                Assert.Equal(true, new ManagementObject("root/ESMPRO/AS:ESM_GeneralInformation=@")["InstalledServiceMode"]);
+                Assert.Equal(true, new ManagementObject("ESM_GeneralInformation=@")["InstalledServiceMode"]);
 
                 installer.Uninstall(new Hashtable());
-                Assert.Equal(false, new ManagementObject("root/ESMPRO/AS:ESM_GeneralInformation=@")["InstalledServiceMode"]);
+                Assert.Equal(false, new ManagementObject("ESM_GeneralInformation=@")["InstalledServiceMode"]);
             }
         }
     }
