@@ -1,5 +1,7 @@
 using System.Collections;
+using System.Linq;
 using System.Management;
+using System.Threading.Tasks;
 using ESM.AS.Provider.GeneralInformation;
 using ESM.AS.Service.ESMCommonService.ServiceMain;
 using Wmi;
@@ -25,6 +27,22 @@ namespace ESM.Tests
 
                 installer.Uninstall(new Hashtable());
                 Assert.Equal(false, new ManagementObject("ESM_GeneralInformation=@")["InstalledServiceMode"]);
+            }
+        }
+
+        [Fact]
+        public void ConcurrentReadsAllSeeTheServiceMode()
+        {
+            ProjectInstaller installer = new ProjectInstaller();
+            using (Host.Start(0, typeof(ESM_GeneralInformation).Assembly))
+            {
+                installer.Install(new Hashtable());
+                // The host answers each request on its own thread, as it does for the monitors that start together.
+                bool[] answers = Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8)
+                    .SelectMany(i => Enumerable.Range(0, 50).Select(j => (bool)new ManagementObject("ESM_GeneralInformation=@")["InstalledServiceMode"]))
+                    .ToArray();
+                installer.Uninstall(new Hashtable());
+                Assert.Equal(400, answers.Count(a => a));
             }
         }
     }

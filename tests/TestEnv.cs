@@ -57,9 +57,20 @@ namespace ESM.Tests
             {
                 return new EventLogEntry[0];
             }
-            using (EventLog log = new EventLog("Application"))
+            for (int i = 0; ; i++)
             {
-                return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == source).ToArray();
+                // Mono reads an entry that a monitor thread is still writing as null: read again.
+                try
+                {
+                    using (EventLog log = new EventLog("Application"))
+                    {
+                        return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == source).ToArray();
+                    }
+                }
+                catch (NullReferenceException) when (i < 10)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
             }
         }
     }

@@ -9,6 +9,8 @@ namespace ESM.AS.Common.EsmUtil
 	public class TraceLogConfig
 	{
 		private const string LOG_KEY_PATH = @"SOFTWARE\CALTETIX\ESMAgent\Log\";
+		/// <summary>Held while a Log key is open: Mono's registry loses values when threads share a key.</summary>
+		private static readonly object registryLock = new object();
 
 		/// <summary>true when all four values are there and usable.</summary>
 		public bool IsValid { get; private set; }
@@ -27,6 +29,7 @@ namespace ESM.AS.Common.EsmUtil
 		/// <param name="name">Module name, the subkey under Log</param>
 		public TraceLogConfig(string name)
 		{
+			lock (registryLock)
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LOG_KEY_PATH + name, false))
 			{
 				if (key == null)

@@ -128,6 +128,11 @@ namespace ESM.AS.Provider.Monitor
     {
         private const string MonitorKey = @"SOFTWARE\CALTETIX\ESMAgent\Monitor";
 
+        /// <summary>
+        /// Held while a key is open: Mono's registry loses values when threads share a key.
+        /// </summary>
+        private static readonly object registryLock = new object();
+
         internal static string KeyOf(DeviceType type)
         {
             return MonitorKey + @"\" + type.ToString();
@@ -145,6 +150,7 @@ namespace ESM.AS.Provider.Monitor
         {
             try
             {
+                lock (registryLock)
                 using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
                 {
                     object value = (regKey == null) ? null : regKey.GetValue(name);
@@ -177,6 +183,7 @@ namespace ESM.AS.Provider.Monitor
         {
             try
             {
+                lock (registryLock)
                 using (RegistryKey regKey = Registry.LocalMachine.CreateSubKey(key))
                 {
                     regKey.SetValue(name, value, kind);

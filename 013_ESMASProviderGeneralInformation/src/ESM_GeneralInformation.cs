@@ -24,6 +24,11 @@ namespace ESM.AS.Provider.GeneralInformation
         /// </summary>
         private const string regValueServiceMode = "InstalledServiceMode";
 
+        /// <summary>
+        /// Held while the key is open: Mono's registry loses values when threads share a key.
+        /// </summary>
+        private static readonly object registryLock = new object();
+
         static ESM_GeneralInformation instance = new ESM_GeneralInformation();
 
         /// <summary>
@@ -34,6 +39,7 @@ namespace ESM.AS.Provider.GeneralInformation
         {
             get
             {
+                lock (registryLock)
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(regKeyName))
                 {
                     // A missing key or value means the service installer has not run.
