@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using System.Management;
-using System.Threading.Tasks;
 using ESM.AS.Provider.GeneralInformation;
 using ESM.AS.Service.ESMCommonService.ServiceMain;
 using Wmi;
