@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Reflection;
 using ESM.AS.Provider.Cpu;
 using ESM.AS.Provider.Memory;
@@ -15,22 +16,41 @@ namespace ESM.Tests
             TestEnv.Init();
         }
 
-        /// <summary>Reads the event file as the reader does on a system of the given LCID and checks that
-        /// Japanese (1041) keeps every event that English (1033) has.</summary>
-        static void AssertJapaneseKeepsEveryEvent(Type reader, string file)
+        static readonly Type[] Readers = {
+            typeof(ESM_Processor).Assembly.GetType("ESM.AS.Provider.Cpu.CpuAlert"),
+            typeof(ESM_PhysicalMemory).Assembly.GetType("ESM.AS.Provider.Memory.MemoryAlert"),
+            typeof(FallbackMonitor).Assembly.GetType("ESM.AS.Service.ESMCommonService.Fallback.AlertTableReader"),
+        };
+        static readonly string[] Files = { "CpuEvent.xml", "ESMMemEvt.xml", "ESMFallbackEvent.xml" };
+
+        /// <summary>How many events the reader keeps from the file on a system of the given LCID.</summary>
+        static int Count(Type reader, string path, int lcid)
         {
             MethodInfo method = reader.GetMethod("GetAlertEventList", BindingFlags.Static | BindingFlags.NonPublic);
-            Func<int, int> count = lcid => ((ICollection)method.Invoke(null, new object[] { @"%EsmDir%\bin\" + file, lcid })).Count;
-            Assert.NotEqual(0, count(1033));
-            Assert.Equal(count(1033), count(1041));
+            return ((ICollection)method.Invoke(null, new object[] { path, lcid })).Count;
         }
 
         [Fact]
         public void JapaneseSystemsGetEveryEventThatOthersGet()
         {
-            AssertJapaneseKeepsEveryEvent(typeof(ESM_Processor).Assembly.GetType("ESM.AS.Provider.Cpu.CpuAlert"), "CpuEvent.xml");
-            AssertJapaneseKeepsEveryEvent(typeof(ESM_PhysicalMemory).Assembly.GetType("ESM.AS.Provider.Memory.MemoryAlert"), "ESMMemEvt.xml");
-            AssertJapaneseKeepsEveryEvent(typeof(FallbackMonitor).Assembly.GetType("ESM.AS.Service.ESMCommonService.Fallback.AlertTableReader"), "ESMFallbackEvent.xml");
+            for (int i = 0; i < Readers.Length; i++)
+            {
+                string path = @"%EsmDir%\bin\" + Files[i];
+                Assert.NotEqual(0, Count(Readers[i], path, 1033));
+                Assert.Equal(Count(Readers[i], path, 1033), Count(Readers[i], path, 1041));
+            }
+        }
+
+        [Fact]
+        public void CommentsInsideAnEventAreSkipped()
+        {
+            for (int i = 0; i < Readers.Length; i++)
+            {
+                string path = Path.Combine(TestEnv.EsmDir, "bin", Files[i]);
+                string commented = Path.Combine(TestEnv.EsmDir, "commented-" + Files[i]);
+                File.WriteAllText(commented, File.ReadAllText(path).Replace("<Key>", "<!-- key --><Key>").Replace("<DetailInfo>", "<!-- text --><DetailInfo>"));
+                Assert.Equal(Count(Readers[i], path, 1033), Count(Readers[i], commented, 1033));
+            }
         }
     }
 }

@@ -234,13 +234,12 @@ namespace ESM.AS.Provider.Cpu
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
 
-            // Casting every child to XmlElement throws InvalidCastException on comments or text
-            // nodes.
-            foreach(XmlElement child in element.ChildNodes)
+            // Only element children are read; comments and text nodes are passed over.
+            foreach(XmlElement child in element.SelectNodes("*"))
             {
                 if ((child.Name == "Content") && (child.GetAttribute("xml:lang") == useLang))
                 {
-                    foreach (XmlElement grandchild in child.ChildNodes)
+                    foreach (XmlElement grandchild in child.SelectNodes("*"))
                     {
                         dict[grandchild.Name] = grandchild.InnerXml.Trim();
                     }

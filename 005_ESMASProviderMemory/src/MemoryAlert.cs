@@ -259,11 +259,10 @@ namespace ESM.AS.Provider.Memory {
             key = null;
             ev = null;
             Dictionary<string, string> valueList = new Dictionary<string, string>();
-            // Casting to XmlElement assumes only element children; a comment or text node would
-            // throw InvalidCastException.
-            foreach (XmlElement node in element.ChildNodes) {
+            // Only element children are read; comments and text nodes are passed over.
+            foreach (XmlElement node in element.SelectNodes("*")) {
                 if (node.Name == "Content" && node.GetAttribute("xml:lang") == useLang) {
-                    foreach (XmlElement childElement in node.ChildNodes) {
+                    foreach (XmlElement childElement in node.SelectNodes("*")) {
                         // InnerXml keeps any markup inside the value, and trimming removes
                         // indentation whitespace.
                         valueList[childElement.Name] = childElement.InnerXml.Trim();

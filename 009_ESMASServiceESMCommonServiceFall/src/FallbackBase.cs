@@ -217,13 +217,12 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
 
 			System.Collections.Generic.Dictionary<string,string> hash = new System.Collections.Generic.Dictionary<string, string>();
 
-			// Iterating as XmlElement throws InvalidCastException if a comment or text node sits
-			// among the children.
-			foreach (System.Xml.XmlElement e in element.ChildNodes)
+			// Only element children are read; comments and text nodes are passed over.
+			foreach (System.Xml.XmlElement e in element.SelectNodes("*"))
 			{
 				if (e.Name == "Content" && e.GetAttribute("xml:lang") == useLang)
 				{
-					foreach (System.Xml.XmlElement e2 in e.ChildNodes)
+					foreach (System.Xml.XmlElement e2 in e.SelectNodes("*"))
 					{
 						// Content of the chosen language overwrites any earlier field with the
 						// same name. Content in other languages falls through to the else branch
