@@ -301,13 +301,15 @@ namespace ESM.AS.Provider.Cpu
         #region IDisposable members
 
         /// <summary>
-        /// wmiGinfo is static and shared, so disposing any one monitor disposes it for all of them.
+        /// wmiGinfo is static and shared, so disposing any one monitor disposes it for all of them;
+        /// the next service-mode check or prefetch makes a new one.
         /// </summary>
         public void Dispose()
         {
             if (wmiGinfo != null)
             {
                 wmiGinfo.Dispose();
+                wmiGinfo = null;
             }
             GC.SuppressFinalize(this);
         }
