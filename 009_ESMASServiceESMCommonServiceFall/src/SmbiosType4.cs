@@ -225,7 +225,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         public bool IsFallback(int index)
         {
             bool ret = false;
-            if (CPU_FALLBACK_STATUS == (CPU_FALLBACK_STATUS & smbiostypelist[index].Status))
+            if (CPU_FALLBACK_STATUS == smbiostypelist[index].Status)
             {
                 Logs.LogInstance.OutputLog(TraceLog.TraceLog.Information, "CPU Status is fallback index=[{0}] data=[{1}]", index, smbiostypelist[index].Status);
                                 
