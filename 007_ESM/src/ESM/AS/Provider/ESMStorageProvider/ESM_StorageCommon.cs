@@ -312,14 +312,16 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                 }
                             }
                             // When no previous disk was matched, the disk is treated as new to
-                            // this reading, and it is reported if it already shows status 1.
+                            // this reading, and it is reported if it already shows status 1. A disk
+                            // whose SCSI device is not in this reading is reported without its
+                            // address and names.
                             if (!hddFlg)
                             {
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   hddFlg != true -> curhdd.Smart=[" + hdd.SmartStatus + "]");
                                 if (hdd.SmartStatus == 1 && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                 {
-                                    strParam2[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi.Bus, scsi.TargetID, scsi.LUN);
-                                    strParam2[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi.Vendor.Trim(), scsi.Model.Trim(), scsi.FirmwareRevision.Trim());
+                                    strParam2[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi?.Bus, scsi?.TargetID, scsi?.LUN);
+                                    strParam2[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi?.Vendor.Trim(), scsi?.Model.Trim(), scsi?.FirmwareRevision.Trim());
                                     smartErrFlg = true;
                                 }
                             }
@@ -380,8 +382,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   hddFlg != true -> curhdd.Smart=[" + hdd.SmartStatus + "]");
                                 if (hdd.SmartStatus == 1 && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                 {
-                                    strParam2[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide.IDEConfiguration);
-                                    strParam2[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide.Model.Trim(), ide.FirmwareRevision.Trim());
+                                    strParam2[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide?.IDEConfiguration);
+                                    strParam2[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide?.Model.Trim(), ide?.FirmwareRevision.Trim());
                                     smartErrFlg = true;
                                 }
                             }

@@ -58,7 +58,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 }
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageController_getAction_End---");
-                return commonData.StorageControllerList.Find(ins => ins.Index == index);
+                return commonData.StorageControllerList.Find(ins => ins.Index == index) ?? throw new InstrumentationException();
             }
             catch (Exception ex)
             {

@@ -70,7 +70,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 }
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageIDEDevice_getAction_End---");
-                return commonData.StorageIDEDeviceList.Find(ins => ins.Index == index);
+                return commonData.StorageIDEDeviceList.Find(ins => ins.Index == index) ?? throw new InstrumentationException();
             }
             catch (Exception ex)
             {

@@ -123,9 +123,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                     }
                 }
 
-                // Reached when the key passes the count check but no entry matches; the caller
-                // gets null instead of an exception.
-                return null;
+                // Reached when the key passes the count check but no entry matches.
+                throw new InstrumentationException();
             }
             catch (Exception ex)
             {

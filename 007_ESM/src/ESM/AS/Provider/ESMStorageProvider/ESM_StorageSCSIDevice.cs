@@ -76,7 +76,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 }
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageSCSIDevice_getAction_End---");
-                return commonData.StorageSCSIDeviceList.Find(ins => ins.Index == index);
+                return commonData.StorageSCSIDeviceList.Find(ins => ins.Index == index) ?? throw new InstrumentationException();
             }
             catch (Exception ex)
             {
