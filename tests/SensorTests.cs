@@ -14,11 +14,11 @@ namespace ESM.Tests
     {
         static readonly string[] State = {
             "SleepTime=100",
-            "temp 0 0x81063C40 45 0 0 Location=CPU1 DeviceType=0 TempHighMjC=90/85 TempHighMnC=80/75",
-            "fan 1 0x810C3E40 40 10 0 Location=FAN1 DeviceType=1 Tuning=60",
-            "fan 2 0x810C3E44 - Location=FAN2 DeviceType=1 Tuning=60",
-            "volt 3 0x810C3D80 200 180 220 Location=+12V DeviceType=1 Multiplication=60 Addition=0 NominalLevel=12000",
-            "water 4 0x810D3FC0 0 0 0 Location=Water1 DeviceType=1",
+            "water 0 0x810D3FC0 0 0 0 Location=Water1 DeviceType=1",
+            "temp 1 0x81063C40 45 0 0 Location=CPU1 DeviceType=0 TempHighMjC=90/85 TempHighMnC=80/75",
+            "fan 2 0x810C3E40 40 10 0 Location=FAN1 DeviceType=1 Tuning=60",
+            "fan 3 0x810C3E44 - Location=FAN2 DeviceType=1 Tuning=60",
+            "volt 4 0x810C3D80 200 180 220 Location=+12V DeviceType=1 Multiplication=60 Addition=0 NominalLevel=12000",
         };
         static string statePath;
         readonly Host host;
@@ -84,12 +84,12 @@ namespace ESM.Tests
         [Fact]
         public void SensorConfigTasksWriteTheRegistryAndReloadTheSensors()
         {
-            Assert.Equal(0u, config.InvokeMethod("SetMonitoringSetting", new object[] { 3, false }));
+            Assert.Equal(0u, config.InvokeMethod("SetMonitoringSetting", new object[] { 4, false }));
             Assert.Equal(new object[] { false, "Unknown" }, new[] { Single("ESM_VoltageSensor")["Monitoring"], Single("ESM_VoltageSensor")["Status"] });
-            Assert.Equal(0u, config.InvokeMethod("SetMonitoringSetting", new object[] { 3, true }));
-            Assert.Equal(0u, config.InvokeMethod("SetShutdownSetting", new object[] { 3, false }));
+            Assert.Equal(0u, config.InvokeMethod("SetMonitoringSetting", new object[] { 4, true }));
+            Assert.Equal(0u, config.InvokeMethod("SetShutdownSetting", new object[] { 4, false }));
             Assert.Equal(false, Single("ESM_VoltageSensor")["Shutdown"]);
-            Assert.Equal(uint.MaxValue, config.InvokeMethod("SetShutdownSetting", new object[] { 0, false }));
+            Assert.Equal(uint.MaxValue, config.InvokeMethod("SetShutdownSetting", new object[] { 1, false }));
             Assert.Equal(0u, config.InvokeMethod("SetTemperatureInterval", new object[] { (ushort)30 }));
             Assert.Equal(uint.MaxValue, config.InvokeMethod("SetOtherInterval", new object[] { (ushort)3601 }));
             ManagementObject singleton = new ManagementObject("ESM_SensorConfig=@");

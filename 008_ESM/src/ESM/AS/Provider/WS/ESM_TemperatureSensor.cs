@@ -154,10 +154,9 @@ namespace ESM.AS.Provider.WS
         {
             log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, name + "(" + sensorType + ") is created");
 
-            // The ID passed in is replaced by the current list count, taken before this instance
-            // is added. The first sensor gets 0, the second 1, and so on, whatever registry index
-            // i it came from. Later registry lookups by sensorID use this position.
-            this.sensorID = NumberOfInstance;
+            // The ID is the registry index i the sensor came from; later registry lookups and
+            // driver reads by sensorID use it.
+            this.sensorID = sensorID;
             // レジストリから取得した監視設定を適用
             isMonitoringEnable = registryUtil.ObtainMonitoringSetting(this.sensorID);
         }
@@ -721,8 +720,7 @@ namespace ESM.AS.Provider.WS
         {
             try
             {
-                // The driver is queried by sensorID, which here is the list position set in the
-                // constructor.
+                // The driver is queried by sensorID, the registry index set in the constructor.
                 return rasDriver.GetCurrentReading(handleFile, ioControlCode, sensorID);
             }
             catch (SensorIsNotImplementedException sensorNotFound)
