@@ -71,6 +71,22 @@ namespace ESM.Tests
             a.Get();
             Assert.Equal(new object[] { new DateTime(2024, 5, 1, 12, 0, 0), true, null, 8443, 300u },
                 new[] { a["LastSubscriptionTime"], a["ReportFlag"], a["IPAddress"], a["Port"], a["SubscriptionInterval"] });
+
+            // A zone west of UTC whose offset has minutes (-02:30 in May).
+            Environment.SetEnvironmentVariable("TZ", "America/St_Johns");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                a["LastSubscriptionTime"] = new DateTime(2024, 5, 2, 12, 0, 0);
+                a.Put();
+                a.Get();
+                Assert.Equal(new DateTime(2024, 5, 2, 12, 0, 0), a["LastSubscriptionTime"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

@@ -211,6 +211,7 @@ namespace ESM.AS.Provider.ReportSetting
                     else
                     {
                         this.log.OutputLog(ESM.AS.Common.TraceLog.TraceLog.Warning, "TryParse failed.");
+                        timeData = DateTime.Parse(ESM_ReportSetting.minTime);
                     }
                 }
                 catch (System.ArgumentNullException ane)
@@ -236,11 +237,11 @@ namespace ESM.AS.Provider.ReportSetting
                 }
                 this.log.OutputLog(ESM.AS.Common.TraceLog.TraceLog.Trace, "Set LastSubscriptionTime. " + value.ToString(ESM_ReportSetting.timeFormat, System.Globalization.CultureInfo.InvariantCulture));
                 DateTimeOffset timeVal = new DateTimeOffset(value);
-                this.log.OutputLog(ESM.AS.Common.TraceLog.TraceLog.Trace, "Get offset." + value.ToString(ESM_ReportSetting.timeFormat, System.Globalization.CultureInfo.InvariantCulture) + timeVal.Offset.Hours.ToString("+00;-00", System.Globalization.CultureInfo.InvariantCulture) + ":" + timeVal.Offset.Minutes.ToString("00", System.Globalization.CultureInfo.InvariantCulture));
+                this.log.OutputLog(ESM.AS.Common.TraceLog.TraceLog.Trace, "Get offset." + value.ToString(ESM_ReportSetting.timeFormat, System.Globalization.CultureInfo.InvariantCulture) + timeVal.Offset.Hours.ToString("+00;-00", System.Globalization.CultureInfo.InvariantCulture) + ":" + Math.Abs(timeVal.Offset.Minutes).ToString("00", System.Globalization.CultureInfo.InvariantCulture));
                 // The value is stored as text in timeFormat with the local offset appended. For
-                // example, an offset of +9 hours becomes "+09:00", giving
+                // example, an offset of +9 hours becomes "+09:00" and one of -3:30 "-03:30", giving
                 // "…HH:mm:ss.ffffff+09:00". The getter reads it back with DateTime.TryParse.
-                this.SetRegistry<string>("LastSubscriptionTime", value.ToString(ESM_ReportSetting.timeFormat, System.Globalization.CultureInfo.InvariantCulture) + timeVal.Offset.Hours.ToString("+00;-00", System.Globalization.CultureInfo.InvariantCulture) + ":" + timeVal.Offset.Minutes.ToString("00", System.Globalization.CultureInfo.InvariantCulture), Microsoft.Win32.RegistryValueKind.String);
+                this.SetRegistry<string>("LastSubscriptionTime", value.ToString(ESM_ReportSetting.timeFormat, System.Globalization.CultureInfo.InvariantCulture) + timeVal.Offset.Hours.ToString("+00;-00", System.Globalization.CultureInfo.InvariantCulture) + ":" + Math.Abs(timeVal.Offset.Minutes).ToString("00", System.Globalization.CultureInfo.InvariantCulture), Microsoft.Win32.RegistryValueKind.String);
             }
         }
 
@@ -512,9 +513,12 @@ namespace ESM.AS.Provider.ReportSetting
             {
                 return;
             }
+            // A second Create with the same identifier keeps the entry and its stored settings.
+            if (Bind(DestinationGUID) != null)
+            {
+                return;
+            }
             ESM_ReportSetting newReportSetting = new ESM_ReportSetting(DestinationGUID);
-            // No duplicate check is done here. A second Create with the same identifier adds
-            // another entry, and Bind returns the first one it finds.
             ESM_ReportSetting.settingList.Add(newReportSetting);
         }
 
