@@ -292,6 +292,12 @@ namespace ESM.AS.Provider.Memory
                 MemoryTraceLog.OutputLog(this.MemType, TraceLog.Error, "{0} {1} {2}", mre.Message, mre.InnerException.GetType(), mre.InnerException.Message);
                 return uint.MaxValue;
             }
+            catch (SystemException ex) when (ex is IndexOutOfRangeException || ex is NullReferenceException)
+            {
+                // Fewer than four upper values, or none.
+                MemoryTraceLog.OutputLog(this.MemType, TraceLog.Error, "SetThreshold Check Error {0}", ex.Message);
+                return uint.MaxValue;
+            }
 
             // A return of -1 from the threshold set means the new values were not stored. The
             // caller gets uint.MaxValue.

@@ -38,9 +38,7 @@ namespace ESM.AS.Provider.Memory
         /// <param name="memType">メモリータイプ</param>
         internal MemoryStatus(DeviceType memType)
         {
-            // MemType is still its default here, so this start entry is written for the default
-            // memory kind, not for memType.
-            MemoryTraceLog.MethodStart(MemType);
+            MemoryTraceLog.MethodStart(memType);
             MemType = memType;
             stateMachine = new StateMachine();
             MemoryTraceLog.MethodEnd(MemType);
