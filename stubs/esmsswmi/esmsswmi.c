@@ -1,5 +1,5 @@
 /*
- * Stands in for esmsswmi.dll, the Windows library through which part 009 reads SMBIOS structures (types 4 and 17)
+ * Stands in for esmsswmi.dll, the Windows library through which ESM.AS.Service.ESMCommonService.Fallback reads SMBIOS structures (types 4 and 17)
  * and the SMBIOS version from the copy of the SMBIOS table the OS keeps.
  * Here the raw table is read from /sys/firmware/dmi/tables/DMI, or from the file named in ESM_SMBIOS_TABLE
  * (machines without DMI tables, and tests); the version comes from smbios_entry_point in the same folder.

@@ -1,9 +1,9 @@
 /*
- * Stand-in for the kernel32 NUMA calls that part 003's CpuPerfCount.GetNumaCpuCores makes
+ * Stand-in for the kernel32 NUMA calls that ESM.AS.Provider.Cpu's CpuPerfCount.GetNumaCpuCores makes
  * (GetNumaHighestNodeNumber, GetNumaNodeProcessorMaskEx). Both answer "not supported"
  * (ERROR_NOT_SUPPORTED, handed to Marshal.GetLastWin32Error through errno, as Mono does with
  * SetLastError=true). The per-node core counts would select the "Processor Information"
- * performance counters, which Mono does not serve, so part 003 falls back to its per-processor
+ * performance counters, which Mono does not serve, so ESM.AS.Provider.Cpu falls back to its per-processor
  * "Processor" counters, which Mono does serve.
  */
 #include <errno.h>

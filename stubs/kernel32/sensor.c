@@ -1,6 +1,6 @@
 /*
  * Stand-in for the sensor devices of the sensor driver (\\.\ESMTHERM, \\.\VOLTFAN, \\.\ESMWATER) that
- * part 008's Win32ApiAccessor opens with CreateFile and reads with DeviceIoControl. It is a plain device
+ * ESM.AS.Provider.WS's Win32ApiAccessor opens with CreateFile and reads with DeviceIoControl. It is a plain device
  * stand-in: no hardware is read. Each request reads the state file $ESM_SENSOR_STATE (default
  * $EsmDir/sensors.txt), which a user or test edits; one line per sensor:
  *     kind id ioctl reading low high [Name=Value ...]
@@ -30,7 +30,7 @@
 /* The device type (the high word of the IOCTL codes it serves) of each open device handle. */
 static unsigned int device_of_handle[MAX_HANDLE];
 
-/* RasValue of part 008 */
+/* RasValue of ESM.AS.Provider.WS */
 struct ras_value {
     int current_value;
     int limit_low;

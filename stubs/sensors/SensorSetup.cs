@@ -1,6 +1,6 @@
 // Stands in for the sensor driver's installer: from the state file of the sensor device stand-in
 // (stubs/kernel32/sensor.c) it writes the hardware description the driver's installer leaves in
-// HKLM\SYSTEM\CurrentControlSet\services\NECRAS, which part 008's RegistryUtil reads.
+// HKLM\SYSTEM\CurrentControlSet\services\NECRAS, which ESM.AS.Provider.WS's RegistryUtil reads.
 using System;
 using System.IO;
 using Microsoft.Win32;
