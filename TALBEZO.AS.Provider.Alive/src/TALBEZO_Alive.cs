@@ -11,10 +11,10 @@ namespace TALBEZO.AS.Provider.Alive
     [ManagementEntity(Singleton = true)]
     public class TALBEZO_Alive
     {
-        static TALBEZO_Alive braviVio;
+        static TALBEZO_Alive instance;
         static TALBEZO_Alive()
         {
-            braviVio = new TALBEZO_Alive();
+            instance = new TALBEZO_Alive();
         }
 
         [ManagementProbe]
@@ -31,7 +31,7 @@ namespace TALBEZO.AS.Provider.Alive
         [ManagementBind]
         public static TALBEZO_Alive GetInstance()
         {
-            return braviVio;
+            return instance;
         }
     }
 }
