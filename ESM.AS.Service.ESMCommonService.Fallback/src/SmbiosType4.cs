@@ -12,7 +12,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
     public class SmbiosType4 : SmbiosBase, ISmbiosStructure
     {
         //CPU情報を示す
-        const byte SMBIOS_MEMORY_DEVICE_TYPE = 4;
+        const byte SMBIOS_PROCESSOR_INFORMATION_TYPE = 4;
         //CPUヘルス値
         const byte CPU_FALLBACK_STATUS = 0x43;
 
@@ -170,7 +170,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         public void Add(ushort offset)
         {
             SMBIOS_PROCESSOR_INFORMATION sMBIOS_PROCESSOR_INFORMATION = new SMBIOS_PROCESSOR_INFORMATION();
-            sMBIOS_PROCESSOR_INFORMATION.Type = SMBIOS_MEMORY_DEVICE_TYPE;
+            sMBIOS_PROCESSOR_INFORMATION.Type = SMBIOS_PROCESSOR_INFORMATION_TYPE;
             sMBIOS_PROCESSOR_INFORMATION.Offset = offset;
             smbiostypelist.Add(sMBIOS_PROCESSOR_INFORMATION);
         }
@@ -182,7 +182,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         {
             ushort dwscnt = 0;
 
-            dwscnt = base.GetSmbiosCount(SMBIOS_MEMORY_DEVICE_TYPE);
+            dwscnt = base.GetSmbiosCount(SMBIOS_PROCESSOR_INFORMATION_TYPE);
 
             return dwscnt;
         }
