@@ -181,10 +181,10 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         /// <param name="offset"></param>
         public void Add(ushort offset)
         {
-            SMBIOS_MEMORY_DEVICE sMBIOS_MEMORY_DEVICE = new SMBIOS_MEMORY_DEVICE();
-            sMBIOS_MEMORY_DEVICE.Type = SMBIOS_MEMORY_DEVICE_TYPE;
-            sMBIOS_MEMORY_DEVICE.Offset = offset;
-            smbiostypelist.Add(sMBIOS_MEMORY_DEVICE);
+            SMBIOS_MEMORY_DEVICE memoryDevice = new SMBIOS_MEMORY_DEVICE();
+            memoryDevice.Type = SMBIOS_MEMORY_DEVICE_TYPE;
+            memoryDevice.Offset = offset;
+            smbiostypelist.Add(memoryDevice);
         }
         /// <summary>
         /// SMBIOS値取得の数

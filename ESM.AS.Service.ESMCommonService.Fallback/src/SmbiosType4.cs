@@ -169,10 +169,10 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         /// <param name="offset"></param>
         public void Add(ushort offset)
         {
-            SMBIOS_PROCESSOR_INFORMATION sMBIOS_PROCESSOR_INFORMATION = new SMBIOS_PROCESSOR_INFORMATION();
-            sMBIOS_PROCESSOR_INFORMATION.Type = SMBIOS_PROCESSOR_INFORMATION_TYPE;
-            sMBIOS_PROCESSOR_INFORMATION.Offset = offset;
-            smbiostypelist.Add(sMBIOS_PROCESSOR_INFORMATION);
+            SMBIOS_PROCESSOR_INFORMATION processorInfo = new SMBIOS_PROCESSOR_INFORMATION();
+            processorInfo.Type = SMBIOS_PROCESSOR_INFORMATION_TYPE;
+            processorInfo.Offset = offset;
+            smbiostypelist.Add(processorInfo);
         }
         /// <summary>
         /// SMBIOS値取得の数
