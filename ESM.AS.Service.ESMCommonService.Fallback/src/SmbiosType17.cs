@@ -192,11 +192,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         /// <returns></returns>
         public ushort GetSmbiosCount()
         {
-            ushort dwscnt = 0;
-
-            dwscnt = base.GetSmbiosCount(SMBIOS_MEMORY_DEVICE_TYPE);
-
-            return dwscnt;
+            return base.GetSmbiosCount(SMBIOS_MEMORY_DEVICE_TYPE);
         }
         /// <summary>
         /// SMBIOSデータ取得

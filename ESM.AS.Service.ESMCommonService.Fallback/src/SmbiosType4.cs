@@ -180,11 +180,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
         /// <returns></returns>
         public ushort GetSmbiosCount()
         {
-            ushort dwscnt = 0;
-
-            dwscnt = base.GetSmbiosCount(SMBIOS_PROCESSOR_INFORMATION_TYPE);
-
-            return dwscnt;
+            return base.GetSmbiosCount(SMBIOS_PROCESSOR_INFORMATION_TYPE);
         }
         /// <summary>
         /// SMBIOSデータ取得
