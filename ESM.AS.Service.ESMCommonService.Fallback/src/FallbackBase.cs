@@ -17,10 +17,6 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
 		/// <summary>各種定義</summary>
 		//共通定義
 		const string DLL_FILE_ESMSSWMI = "esmsswmi.dll"; //esmsswmiファイル名
-		/// <summary>
-		/// The alert table below repeats this path as a literal instead of using this constant, so
-		/// changing the file location means editing both places.
-		/// </summary>
 		const string FILEPATH_XML_ALERT = @"%EsmDir%\bin\ESMFallbackEvent.xml"; //ESMFallbackEvent.xmlのファイルパス
 
 		/// <summary>ESM種別</summary>
@@ -118,7 +114,7 @@ namespace ESM.AS.Service.ESMCommonService.Fallback
 
 		#region アラートイベント処理
 		//AlertEventTable
-		protected static Dictionary<string, AlertEvent> AlertEventTable = AlertTableReader.GetAlertEventList(@"%EsmDir%\bin\ESMFallbackEvent.xml", System.Globalization.CultureInfo.CurrentCulture.LCID);
+		protected static Dictionary<string, AlertEvent> AlertEventTable = AlertTableReader.GetAlertEventList(FILEPATH_XML_ALERT, System.Globalization.CultureInfo.CurrentCulture.LCID);
 		#endregion
 	}
 
