@@ -44,10 +44,10 @@ namespace ESM.AS.Provider.Memory {
             // request.
             if (!memory.memoryMonitor.MonitorThreadRunning){
                 try {
-                    ulong size;
+                    ulong maxSize;
                     // The maximum size is only logged; only the used size is kept on the monitor.
-                    MemoryUsage.GetUsedMemorySize(memory.MemType, out memory.memoryMonitor.Size, out size); 
-                    MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Trace, "memory.memoryMonitor.Size:{0} maxSize:{1}", memory.memoryMonitor.Size, size);
+                    MemoryUsage.GetUsedMemorySize(memory.MemType, out memory.memoryMonitor.Size, out maxSize); 
+                    MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Trace, "memory.memoryMonitor.Size:{0} maxSize:{1}", memory.memoryMonitor.Size, maxSize);
                 } catch (ManagementException e) {
                     MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Error, "{0}", e.Message);
                 } catch (NullReferenceException e) {

@@ -41,11 +41,11 @@ namespace ESM.AS.Provider.Memory {
             // Only reads directly when no monitor keeps Size current.
             if (!memory.memoryMonitor.MonitorThreadRunning){
                 try {
-                    ulong size;
+                    ulong maxSize;
                     // Writes the used size straight into the monitor's field; the maximum is only
                     // logged.
-                    MemoryUsage.GetUsedMemorySize(memory.MemType, out memory.memoryMonitor.Size, out size); 
-                    MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Trace, "memory.memoryMonitor.Size:{0} maxSize:{1}", memory.memoryMonitor.Size, size);
+                    MemoryUsage.GetUsedMemorySize(memory.MemType, out memory.memoryMonitor.Size, out maxSize); 
+                    MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Trace, "memory.memoryMonitor.Size:{0} maxSize:{1}", memory.memoryMonitor.Size, maxSize);
                 } catch (ManagementException e) {
                     MemoryTraceLog.OutputLog(memory.MemType, TraceLog.TraceLog.Error, "{0}", e.Message);
                 } catch (NullReferenceException e) {

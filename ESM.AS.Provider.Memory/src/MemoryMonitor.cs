@@ -199,7 +199,7 @@ namespace ESM.AS.Provider.Memory
             MonitorSharedSetting sharedSetting = MonitorSetting.Shared;
             int waitMilliseconds = 0;
             int interval = -1;
-            ulong totalSize = 0, memSize = 0;
+            ulong usedSize = 0, maxSize = 0;
             Stopwatch timer = Stopwatch.StartNew();
             // The order of these handles sets the meaning of the index that WaitAny returns: 0 is
             // stop and 1 is change. When both are signalled, WaitAny returns the lower index, so
@@ -223,7 +223,7 @@ namespace ESM.AS.Provider.Memory
                 {
                     // A failed sample leaves Size and Status unchanged, but the loop still waits
                     // and tries again.
-                    isSucceed = MemoryUsage.GetUsedMemorySize(MemType, out totalSize, out memSize);
+                    isSucceed = MemoryUsage.GetUsedMemorySize(MemType, out usedSize, out maxSize);
                 }
                 catch (ManagementException exc)
                 {
@@ -237,8 +237,8 @@ namespace ESM.AS.Provider.Memory
                 }
                 if (isSucceed)
                 {
-                    Size = totalSize;
-                    MemoryTraceLog.OutputLog(MemType, TraceLog.Trace, "Size:{0} memSize:{1}", Size, totalSize);
+                    Size = usedSize;
+                    MemoryTraceLog.OutputLog(MemType, TraceLog.Trace, "Size:{0} memSize:{1}", Size, usedSize);
                     
                     // Size is updated whatever the flag, but the threshold check and alerts run
                     // only when MonitorFlag is 1.
