@@ -21,7 +21,7 @@ namespace ESM.AS.Provider.Cpu
             {
                 // Integer division: a 5 s interval gives 12 samples per minute, 7 s gives 8, above
                 // 60 gives 0 and 0 throws DivideByZeroException.
-                logPerMinute = (60 / value);
+                logPerMinute = Time.SecondsPerMinute / value;
             }
         }
 
@@ -35,7 +35,7 @@ namespace ESM.AS.Provider.Cpu
             }
             // This static setter overwrites the rate for every instance, so each new CpuLoad
             // resets logPerMinute to 1 until UpdateInterval runs.
-            UpdateRate = 60;
+            UpdateRate = Time.SecondsPerMinute;
         }
 
         /// <summary>
@@ -71,15 +71,15 @@ namespace ESM.AS.Provider.Cpu
                         }
                     case LoadTarget.OneHour:
                         {
-                            return loadLog[(int)LoadType.Total].logMinutes.Average(60);
+                            return loadLog[(int)LoadType.Total].logMinutes.Average(Time.MinutesPerHour);
                         }
                     case LoadTarget.OneDay:
                         {
-                            return loadLog[(int)LoadType.Total].logHours.Average(24);
+                            return loadLog[(int)LoadType.Total].logHours.Average(Time.HoursPerDay);
                         }
                     case LoadTarget.OneWeek:
                         {
-                            return loadLog[(int)LoadType.Total].logDays.Average(7);
+                            return loadLog[(int)LoadType.Total].logDays.Average(Time.DaysPerWeek);
                         }
                     case LoadTarget.Privileged:
                         {
