@@ -92,11 +92,9 @@ namespace ESM.AS.Provider.Cpu
             CpuTraceLog.MethodStart();
 
             // Each slot holds Total, Privileged and User counters indexed by LoadType.
-            int maxArraySize = maxArray;
-
-            Percent = new sbyte[maxArraySize][];
-            cpuPerfomance = new PerformanceCounter[maxArraySize][];
-            for (uint i = 0; i < maxArraySize; i++)
+            Percent = new sbyte[maxArray][];
+            cpuPerfomance = new PerformanceCounter[maxArray][];
+            for (uint i = 0; i < maxArray; i++)
             {
                 Percent[i] = new sbyte[CpuLoad.loadTypeMax];
                 cpuPerfomance[i] = new PerformanceCounter[CpuLoad.loadTypeMax];
