@@ -24,20 +24,20 @@ namespace ESM.AS.Provider.ESMStorageProvider
         private static void ESMStorageInfoJudge()
         {
             //ローカル変数宣言
-            List<ESM_StorageController> u = null;
-            List<ESM_StorageSCSIDevice> v = null;
-            List<ESM_StorageIDEDevice> w = null;
+            List<ESM_StorageController> ctrlList = null;
+            List<ESM_StorageSCSIDevice> scsiList = null;
+            List<ESM_StorageIDEDevice> ideList = null;
 
-            List<ESM_StorageHardDisk> x = null;
-            List<ESM_StorageCDROM> y = null;
-            List<ESM_StorageTape> z = null;
-            List<ESM_StorageOpticalMemory> aa = null;
-            List<ESM_StorageMisc> ab = null;
-            List<ESM_StorageLifeSpan> ac = null;
-            List<ESM_StorageHardDisk> ad = null;
-            List<ESM_StorageSCSIDevice> ae = null;
-            List<ESM_StorageIDEDevice> af = null;
-            List<ESM_StorageLifeSpan> ag = null;
+            List<ESM_StorageHardDisk> hddList = null;
+            List<ESM_StorageCDROM> cdList = null;
+            List<ESM_StorageTape> tapeList = null;
+            List<ESM_StorageOpticalMemory> optMemList = null;
+            List<ESM_StorageMisc> miscList = null;
+            List<ESM_StorageLifeSpan> lifeList = null;
+            List<ESM_StorageHardDisk> bakHddList = null;
+            List<ESM_StorageSCSIDevice> bakScsiList = null;
+            List<ESM_StorageIDEDevice> bakIdeList = null;
+            List<ESM_StorageLifeSpan> bakLifeList = null;
 
             try
             {
@@ -47,7 +47,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 try
                 {
                     //ストレージコントローラ情報を保管するリストを作成する。
-                    u = new List<ESM_StorageController>();
+                    ctrlList = new List<ESM_StorageController>();
                 }
                 catch (Exception ex)
                 {
@@ -60,7 +60,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 try
                 {
                     //ストレージのSCSIデバイス情報を保管するリストを作成する。
-                    v = new List<ESM_StorageSCSIDevice>();
+                    scsiList = new List<ESM_StorageSCSIDevice>();
                 }
                 catch (Exception ex)
                 {
@@ -70,7 +70,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 try
                 {
                     //ストレージのIDEデバイス情報を保管するリストを作成する。
-                    w = new List<ESM_StorageIDEDevice>();
+                    ideList = new List<ESM_StorageIDEDevice>();
                 }
                 catch (Exception ex)
                 {
@@ -84,7 +84,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージのハードディスク情報を保管するリストを作成する。
                 try
                 {
-                    x = new List<ESM_StorageHardDisk>();
+                    hddList = new List<ESM_StorageHardDisk>();
                 }
                 catch (Exception ex)
                 {
@@ -94,7 +94,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージのCDROM情報を保管するリストを作成する。
                 try
                 {
-                    y = new List<ESM_StorageCDROM>();
+                    cdList = new List<ESM_StorageCDROM>();
                 }
                 catch (Exception ex)
                 {
@@ -104,7 +104,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージのテープ情報を保管するリストを作成する。
                 try
                 {
-                    z = new List<ESM_StorageTape>();
+                    tapeList = new List<ESM_StorageTape>();
                 }
                 catch (Exception ex)
                 {
@@ -114,7 +114,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージの光磁気記憶装置情報を保管するリストを作成する。
                 try
                 {
-                    aa = new List<ESM_StorageOpticalMemory>();
+                    optMemList = new List<ESM_StorageOpticalMemory>();
                 }
                 catch (Exception ex)
                 {
@@ -124,7 +124,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージのその他記憶装置情報を保管するリストを作成する。
                 try
                 {
-                    ab = new List<ESM_StorageMisc>();
+                    miscList = new List<ESM_StorageMisc>();
                 }
                 catch (Exception ex)
                 {
@@ -134,7 +134,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 //ストレージのSSDデバイス寿命情報を保管するリストを作成する。
                 try
                 {
-                    ac = new List<ESM_StorageLifeSpan>();
+                    lifeList = new List<ESM_StorageLifeSpan>();
                 }
                 catch (Exception ex)
                 {
@@ -145,76 +145,76 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 #endregion
 
                 //情報取得サブ処理を呼び出す。
-                ESMStorageGetInfo(out u, out v, out w, out x, out y, out z, out aa, out ab, out ac);
+                ESMStorageGetInfo(out ctrlList, out scsiList, out ideList, out hddList, out cdList, out tapeList, out optMemList, out miscList, out lifeList);
 
                 bool configChangeFlg = false;
 
                 // コンフィグチェンジチェック
-                if (u.Count != storageInstance.StorageTotalNumber.ControllerTotalNumber)
+                if (ctrlList.Count != storageInstance.StorageTotalNumber.ControllerTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Controller Value:" + storageInstance.StorageTotalNumber.ControllerTotalNumber + "->" + u.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Controller Value:" + storageInstance.StorageTotalNumber.ControllerTotalNumber + "->" + ctrlList.Count);
                     configChangeFlg = true;
                 }
-                if (v.Count != storageInstance.StorageTotalNumber.SCSIDeviceTotalNumber)
+                if (scsiList.Count != storageInstance.StorageTotalNumber.SCSIDeviceTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.SCSIDevice Value:" + storageInstance.StorageTotalNumber.SCSIDeviceTotalNumber + "->" + v.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.SCSIDevice Value:" + storageInstance.StorageTotalNumber.SCSIDeviceTotalNumber + "->" + scsiList.Count);
                     configChangeFlg = true;
                 }
-                if (w.Count != storageInstance.StorageTotalNumber.IDEDeviceTotalNumber)
+                if (ideList.Count != storageInstance.StorageTotalNumber.IDEDeviceTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.IDEDevice Value:" + storageInstance.StorageTotalNumber.IDEDeviceTotalNumber + "->" + w.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.IDEDevice Value:" + storageInstance.StorageTotalNumber.IDEDeviceTotalNumber + "->" + ideList.Count);
                     configChangeFlg = true;
                 }
-                if (x.Count != storageInstance.StorageTotalNumber.HardDiskTotalNumber)
+                if (hddList.Count != storageInstance.StorageTotalNumber.HardDiskTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.HardDisk Value:" + storageInstance.StorageTotalNumber.HardDiskTotalNumber + "->" + x.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.HardDisk Value:" + storageInstance.StorageTotalNumber.HardDiskTotalNumber + "->" + hddList.Count);
                     configChangeFlg = true;
                 }
-                if (y.Count != storageInstance.StorageTotalNumber.CDROMTotalNumber)
+                if (cdList.Count != storageInstance.StorageTotalNumber.CDROMTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.CDROM Value:" + storageInstance.StorageTotalNumber.CDROMTotalNumber + "->" + y.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.CDROM Value:" + storageInstance.StorageTotalNumber.CDROMTotalNumber + "->" + cdList.Count);
                     configChangeFlg = true;
                 }
-                if (z.Count != storageInstance.StorageTotalNumber.TapeTotalNumber)
+                if (tapeList.Count != storageInstance.StorageTotalNumber.TapeTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Tape Value:" + storageInstance.StorageTotalNumber.TapeTotalNumber + "->" + z.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Tape Value:" + storageInstance.StorageTotalNumber.TapeTotalNumber + "->" + tapeList.Count);
                     configChangeFlg = true;
                 }
-                if (aa.Count != storageInstance.StorageTotalNumber.OpticalMemoryTotalNumber)
+                if (optMemList.Count != storageInstance.StorageTotalNumber.OpticalMemoryTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.OpticalMemory Value:" + storageInstance.StorageTotalNumber.OpticalMemoryTotalNumber + "->" + aa.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.OpticalMemory Value:" + storageInstance.StorageTotalNumber.OpticalMemoryTotalNumber + "->" + optMemList.Count);
                     configChangeFlg = true;
                 }
-                if (ab.Count != storageInstance.StorageTotalNumber.MiscTotalNumber)
+                if (miscList.Count != storageInstance.StorageTotalNumber.MiscTotalNumber)
                 {
-                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Misc Value:" + storageInstance.StorageTotalNumber.MiscTotalNumber + "->" + ab.Count);
+                    StrgFsCommon.ESMStrgFsOutputInfoLog("Count-Change.Misc Value:" + storageInstance.StorageTotalNumber.MiscTotalNumber + "->" + miscList.Count);
                     configChangeFlg = true;
                 }
 
                 // 前回の情報をバックアップ
                 if (serviceMode)
                 {
-                    ad = storageInstance.StorageHardDiskList;
-                    ae = storageInstance.StorageSCSIDeviceList;
-                    af = storageInstance.StorageIDEDeviceList;
-                    ag = storageInstance.StorageLifeList;
+                    bakHddList = storageInstance.StorageHardDiskList;
+                    bakScsiList = storageInstance.StorageSCSIDeviceList;
+                    bakIdeList = storageInstance.StorageIDEDeviceList;
+                    bakLifeList = storageInstance.StorageLifeList;
                 }
-                // These assignments must come after the previous lists are saved into ad, ae, af
-                // and ag. If they ran first, the SMART and endurance checks would compare the new
-                // reading against itself and never see a change.
-                storageInstance.StorageControllerList = u;
-                storageInstance.StorageSCSIDeviceList = v;
-                storageInstance.StorageIDEDeviceList = w;
-                storageInstance.StorageHardDiskList = x;
-                storageInstance.StorageCDROMList = y;
-                storageInstance.StorageTapeList = z;
-                storageInstance.StorageOpticalMemoryList = aa;
-                storageInstance.StorageMiscList = ab;
-                storageInstance.StorageLifeList = ac;
+                // These assignments must come after the previous lists are saved into bakHddList,
+                // bakScsiList, bakIdeList and bakLifeList. If they ran first, the SMART and endurance
+                // checks would compare the new reading against itself and never see a change.
+                storageInstance.StorageControllerList = ctrlList;
+                storageInstance.StorageSCSIDeviceList = scsiList;
+                storageInstance.StorageIDEDeviceList = ideList;
+                storageInstance.StorageHardDiskList = hddList;
+                storageInstance.StorageCDROMList = cdList;
+                storageInstance.StorageTapeList = tapeList;
+                storageInstance.StorageOpticalMemoryList = optMemList;
+                storageInstance.StorageMiscList = miscList;
+                storageInstance.StorageLifeList = lifeList;
 
                 // A change in the number of endurance entries rebuilds shared memory, but it does
                 // not set configChangeFlg. So it never raises the configuration-change report.
-                if (configChangeFlg || ac.Count != storageInstance.LifeTotalNumber)
+                if (configChangeFlg || lifeList.Count != storageInstance.LifeTotalNumber)
                 {
                     // Destroy, reset totals, then init is the required order. The totals must hold
                     // the new counts before init so that the new shared memory is laid out for
@@ -242,7 +242,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
                 #region [SMART異常時の処理]
                 //SMART異常時の処理を行う。
-                if (serviceMode && ad != null)
+                if (serviceMode && bakHddList != null)
                 {
                     bool smartErrFlg = false;
                     object[] strParam2 = new object[2];
@@ -252,7 +252,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                     // The chain is: current disk, then current SCSI or IDE device by
                     // InterfaceTypeIndex, then previous device with the same serial, then previous
                     // disk whose InterfaceTypeIndex equals that device's Index.
-                    foreach (ESM_StorageHardDisk hdd in x)
+                    foreach (ESM_StorageHardDisk hdd in hddList)
                     {
                         bool hddFlg = false;
                         // Only SCSI and IDE disks take part in the SMART check. A disk with any
@@ -261,18 +261,18 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         {
                             StrgFsCommon.ESMStrgFsOutputDebugLog("  SCSI:curhdd[" + hdd.Index + "].InterfaceTypeIndex=[" + hdd.InterfaceTypeIndex + "]");
                             ESM_StorageSCSIDevice scsi = null;
-                            foreach (ESM_StorageSCSIDevice disk in v)
+                            foreach (ESM_StorageSCSIDevice disk in scsiList)
                             {
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   curscsi[" + disk.Index + ".DeviceTypeIndex=[" + disk.DeviceTypeIndex + "] serialNumber=[" + disk.SerialNumber + "]");
                                 if (disk.Index == hdd.InterfaceTypeIndex)
                                 {
                                     scsi = disk;
-                                    foreach (ESM_StorageSCSIDevice bakdisk in ae)
+                                    foreach (ESM_StorageSCSIDevice bakdisk in bakScsiList)
                                     {
                                         StrgFsCommon.ESMStrgFsOutputDebugLog("    bakscsi[" + bakdisk.Index + "].SerialNumber=[" + bakdisk.SerialNumber + "]");
                                         if (bakdisk.SerialNumber == disk.SerialNumber)
                                         {
-                                            foreach (ESM_StorageHardDisk bakhdd in ad)
+                                            foreach (ESM_StorageHardDisk bakhdd in bakHddList)
                                             {
                                                 if ((ushort)InterfaceTypeKeys.SCSI == bakhdd.InterfaceType)
                                                 {
@@ -330,18 +330,18 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         {
                             StrgFsCommon.ESMStrgFsOutputDebugLog("  IDE:curhdd[" + hdd.Index + "].InterfaceTypeIndex=[" + hdd.InterfaceTypeIndex + "]");
                             ESM_StorageIDEDevice ide = null;
-                            foreach (ESM_StorageIDEDevice disk in w)
+                            foreach (ESM_StorageIDEDevice disk in ideList)
                             {
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   curide[" + disk.Index + ".DeviceTypeIndex=[" + disk.DeviceTypeIndex + "] serialNumber=[" + disk.SerialNumber + "]");
                                 if (disk.Index == hdd.InterfaceTypeIndex)
                                 {
                                     ide = disk;
-                                    foreach (ESM_StorageIDEDevice bakdisk in af)
+                                    foreach (ESM_StorageIDEDevice bakdisk in bakIdeList)
                                     {
                                         StrgFsCommon.ESMStrgFsOutputDebugLog("    bakide[" + bakdisk.Index + "].SerialNumber=[" + bakdisk.SerialNumber + "]");
                                         if (bakdisk.SerialNumber == disk.SerialNumber)
                                         {
-                                            foreach (ESM_StorageHardDisk bakhdd in ad)
+                                            foreach (ESM_StorageHardDisk bakhdd in bakHddList)
                                             {
                                                 if ((ushort)InterfaceTypeKeys.IDE == bakhdd.InterfaceType)
                                                 {
@@ -402,13 +402,13 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
                 #region [寿命異常時の処理]
                 //寿命異常時の処理を行う。
-                if (serviceMode && ag != null)
+                if (serviceMode && bakLifeList != null)
                 {
                     StrgFsCommon.ESMStrgFsOutputDebugLog("LifeSpan-Check Start");
-                    foreach (ESM_StorageLifeSpan nowlifeinst in ac)
+                    foreach (ESM_StorageLifeSpan nowlifeinst in lifeList)
                     {
                         StrgFsCommon.ESMStrgFsOutputDebugLog("  nowlifeinst.Index=[" + nowlifeinst.Index + "] HDDIndex=[" + nowlifeinst.HDDIndex + "]");
-                        foreach (ESM_StorageIDEDevice nowideinst in w)
+                        foreach (ESM_StorageIDEDevice nowideinst in ideList)
                         {
                             StrgFsCommon.ESMStrgFsOutputDebugLog("   nowideinst.DeviceTypeIndex=[" + nowideinst.DeviceTypeIndex + "] serialNumber=[" + nowideinst.SerialNumber + "]");
                             // Only IDE devices of the disk type can own an endurance entry.
@@ -416,13 +416,13 @@ namespace ESM.AS.Provider.ESMStorageProvider
                             {
                                 if (nowlifeinst.HDDIndex == nowideinst.DeviceTypeIndex)
                                 {
-                                    foreach (ESM_StorageIDEDevice bakideinst in af)
+                                    foreach (ESM_StorageIDEDevice bakideinst in bakIdeList)
                                     {
                                         StrgFsCommon.ESMStrgFsOutputDebugLog("    bakideinst.SerialNumber=[" + bakideinst.SerialNumber + "]");
                                         if (nowideinst.SerialNumber == bakideinst.SerialNumber)
                                         {
                                             StrgFsCommon.ESMStrgFsOutputDebugLog("     bakideinst.DeviceTypeIndex=[" + bakideinst.DeviceTypeIndex + "]");
-                                            foreach (ESM_StorageLifeSpan baklifeinst in ag)
+                                            foreach (ESM_StorageLifeSpan baklifeinst in bakLifeList)
                                             {
                                                 StrgFsCommon.ESMStrgFsOutputDebugLog("      baklifeinst.HDDIndex=[" + baklifeinst.HDDIndex + "]");
                                                 if (bakideinst.DeviceTypeIndex == baklifeinst.HDDIndex)
@@ -431,8 +431,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
                                                     // A value of -1 stands for no level in this reading.
                                                     // The previous level is copied in, so it is not
-                                                    // reported as a change. Because ac has already been
-                                                    // stored, the copied level is also carried into the
+                                                    // reported as a change. Because lifeList has already
+                                                    // been stored, the copied level is also carried into the
                                                     // next comparison.
                                                     if (nowlifeinst.EnduranceRemaining == -1)
                                                     {
