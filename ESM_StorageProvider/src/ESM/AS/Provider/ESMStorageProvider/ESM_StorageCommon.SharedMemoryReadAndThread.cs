@@ -70,7 +70,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                     // loop below takes its element count from storageInstance.StorageTotalNumber.
                     // If 0x8002 is not set in the same call, those counts are whatever the
                     // previous snapshot left behind.
-                    if ((invoker & 0x8001) == 0x8001)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETCNF) == (ushort)ProviderFunctionTypes.ESM_STRG_SETCNF)
                     {
                         // A zero view pointer means the section is not mapped, or has been
                         // unmapped by ESMStorageSharedMemoryDestroy. That section is skipped and
@@ -83,7 +83,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8002) == 0x8002)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETTOT) == (ushort)ProviderFunctionTypes.ESM_STRG_SETTOT)
                     {
                         if (shmPtrStrgTotNum != IntPtr.Zero)
                         {
@@ -94,7 +94,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8004) == 0x8004)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETCTRLIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETCTRLIST)
                     {
                         if (shmPtrStrgCtrl != IntPtr.Zero)
                         {
@@ -152,7 +152,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8008) == 0x8008)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETSCSILIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETSCSILIST)
                     {
                         if (shmPtrStrgScsi != IntPtr.Zero)
                         {
@@ -195,7 +195,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8010) == 0x8010)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETIDELIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETIDELIST)
                     {
                         if (shmPtrStrgIde != IntPtr.Zero)
                         {
@@ -238,7 +238,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8020) == 0x8020)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETHDDLIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETHDDLIST)
                     {
                         if (shmPtrStrgHdd != IntPtr.Zero)
                         {
@@ -281,7 +281,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8040) == 0x8040)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETCDLIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETCDLIST)
                     {
                         if (shmPtrStrgCd != IntPtr.Zero)
                         {
@@ -324,7 +324,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8080) == 0x8080)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETTAPELIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETTAPELIST)
                     {
                         if (shmPtrStrgTape != IntPtr.Zero)
                         {
@@ -367,7 +367,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8100) == 0x8100)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETOPTICALLIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETOPTICALLIST)
                     {
                         if (shmPtrStrgOptMem != IntPtr.Zero)
                         {
@@ -410,7 +410,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8200) == 0x8200)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETMISCLIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETMISCLIST)
                     {
                         if (shmPtrStrgMisc != IntPtr.Zero)
                         {
@@ -453,7 +453,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         }
                     }
 
-                    if ((invoker & 0x8400) == 0x8400)
+                    if ((invoker & (ushort)ProviderFunctionTypes.ESM_STRG_SETLIFELIST) == (ushort)ProviderFunctionTypes.ESM_STRG_SETLIFELIST)
                     {
                         if (shmPtrStrgLife != IntPtr.Zero)
                         {

@@ -54,7 +54,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageConfig_getAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8001);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETCNF);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageConfig_getAction_End---");
                 return commonData.StorageConfig;

@@ -49,7 +49,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageController_getAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8004);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETCTRLIST);
 
                 if (commonData.StorageControllerList.Count < index)
                 {
@@ -79,7 +79,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageController_enumAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8004);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETCTRLIST);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageController_enumAction_End---");
                 return commonData.StorageControllerList;

@@ -61,7 +61,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageIDEDevice_getAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8010);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETIDELIST);
 
                 if (commonData.StorageIDEDeviceList.Count < index)
                 {
@@ -91,7 +91,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageIDEDevice_enumAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8010);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETIDELIST);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageIDEDevice_enumAction_End---");
                 return commonData.StorageIDEDeviceList;

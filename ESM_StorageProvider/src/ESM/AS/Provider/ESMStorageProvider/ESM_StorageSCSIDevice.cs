@@ -67,7 +67,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageSCSIDevice_getAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8008);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETSCSILIST);
 
                 if (commonData.StorageSCSIDeviceList.Count < index)
                 {
@@ -97,7 +97,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageSCSIDevice_enumAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8008);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETSCSILIST);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageSCSIDevice_enumAction_End---");
                 return commonData.StorageSCSIDeviceList;

@@ -48,7 +48,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageTotalNumber_getAction_Start---");
 
                 ESM_StorageCommon.ESMStorageInitProvaider();
-                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance(0x8002);
+                ESM_StorageCommon commonData = ESM_StorageCommon.ESMStorageGetInstance((ushort)ProviderFunctionTypes.ESM_STRG_SETTOT);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageTotalNumber_getAction_End---");
                 return commonData.StorageTotalNumber;
