@@ -126,13 +126,9 @@ namespace ESM.AS.Provider.ESMStorageProvider
         [ManagementBind]
         public static ESM_StorageThread ESMStorageThreadGetAction()
         {
-            ESM_StorageThread v_instance = default(ESM_StorageThread);
-
             // The class is a singleton with no stored state, so a new object is enough; its
             // property reads the shared thread status.
-            v_instance = new ESM_StorageThread();
-
-            return v_instance;
+            return new ESM_StorageThread();
 
 
         }
