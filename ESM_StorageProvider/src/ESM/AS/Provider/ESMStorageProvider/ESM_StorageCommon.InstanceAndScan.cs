@@ -59,7 +59,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                     }
                     else
                     {
-                        StrgFsCommon.ESMStrgFsTraceLog(2);
+                        StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_STRG);
                     }
 
                     ESMStorageCreateInstance();

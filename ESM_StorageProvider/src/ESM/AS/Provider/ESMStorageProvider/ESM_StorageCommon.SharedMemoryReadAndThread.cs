@@ -663,7 +663,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
                 if (storageThread == null)
                 {
-                    StrgFsCommon.ESMStrgFsTraceLog(2);
+                    StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_STRG);
 
                     serviceMode = StrgFsCommon.ESMStrgFsGetServiceMode();
                     if (serviceMode == false)

@@ -96,7 +96,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
             try
             {
-                StrgFsCommon.ESMStrgFsTraceLog(2);
+                StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_STRG);
                 if (value < min || value > max)
                 {
                     StrgFsCommon.ESMStrgFsOutputErrorLog("Setting Failed type[" + type.ToString() + "] value[" + value.ToString() + "]");

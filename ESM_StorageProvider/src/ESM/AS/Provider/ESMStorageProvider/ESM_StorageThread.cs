@@ -43,7 +43,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
             try
             {
 
-                StrgFsCommon.ESMStrgFsTraceLog(2);
+                StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_STRG);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageThread_StartMonitoringThread_Start---");
 
@@ -90,7 +90,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
             try
             {
 
-                StrgFsCommon.ESMStrgFsTraceLog(2);
+                StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_STRG);
 
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_StorageThread_StopMonitoringThread_Start---");
 
