@@ -245,7 +245,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                 if (serviceMode && bakHddList != null)
                 {
                     bool smartErrFlg = false;
-                    object[] strParam2 = new object[2];
+                    object[] smartParam = new object[2];
 
                     StrgFsCommon.ESMStrgFsOutputDebugLog("SMART-Check Start");
                     // Indexes can change between readings, so a disk is followed by serial number.
@@ -291,8 +291,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                                         // previous reading is not reported again.
                                                         if (hdd.SmartStatus == 1 && bakhdd.SmartStatus != hdd.SmartStatus && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                                         {
-                                                            strParam2[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi.Bus, scsi.TargetID, scsi.LUN);
-                                                            strParam2[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi.Vendor.Trim(), scsi.Model.Trim(), scsi.FirmwareRevision.Trim());
+                                                            smartParam[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi.Bus, scsi.TargetID, scsi.LUN);
+                                                            smartParam[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi.Vendor.Trim(), scsi.Model.Trim(), scsi.FirmwareRevision.Trim());
                                                             smartErrFlg = true;
                                                         }
 
@@ -320,8 +320,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   hddFlg != true -> curhdd.Smart=[" + hdd.SmartStatus + "]");
                                 if (hdd.SmartStatus == 1 && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                 {
-                                    strParam2[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi?.Bus, scsi?.TargetID, scsi?.LUN);
-                                    strParam2[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi?.Vendor.Trim(), scsi?.Model.Trim(), scsi?.FirmwareRevision.Trim());
+                                    smartParam[0] = string.Format(rm.GetString("IDS_HDSADDR"), hdd.InterfaceTypeIndex, scsi?.Bus, scsi?.TargetID, scsi?.LUN);
+                                    smartParam[1] = string.Format(rm.GetString("IDS_HDSID"), hdd.Index, scsi?.Vendor.Trim(), scsi?.Model.Trim(), scsi?.FirmwareRevision.Trim());
                                     smartErrFlg = true;
                                 }
                             }
@@ -360,8 +360,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                                         // IDE configuration, model and firmware.
                                                         if (hdd.SmartStatus == 1 && bakhdd.SmartStatus != hdd.SmartStatus && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                                         {
-                                                            strParam2[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide.IDEConfiguration);
-                                                            strParam2[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide.Model.Trim(), ide.FirmwareRevision.Trim());
+                                                            smartParam[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide.IDEConfiguration);
+                                                            smartParam[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide.Model.Trim(), ide.FirmwareRevision.Trim());
                                                             smartErrFlg = true;
                                                         }
                                                         StrgFsCommon.ESMStrgFsOutputDebugLog("      hddFlg = true");
@@ -382,8 +382,8 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                 StrgFsCommon.ESMStrgFsOutputDebugLog("   hddFlg != true -> curhdd.Smart=[" + hdd.SmartStatus + "]");
                                 if (hdd.SmartStatus == 1 && storageInstance.StorageConfig.HardDiskSmartMode == 1)
                                 {
-                                    strParam2[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide?.IDEConfiguration);
-                                    strParam2[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide?.Model.Trim(), ide?.FirmwareRevision.Trim());
+                                    smartParam[0] = string.Format(rm.GetString("IDS_HDIADDR"), hdd.InterfaceTypeIndex, ide?.IDEConfiguration);
+                                    smartParam[1] = string.Format(rm.GetString("IDS_HDIID"), hdd.Index, ide?.Model.Trim(), ide?.FirmwareRevision.Trim());
                                     smartErrFlg = true;
                                 }
                             }
@@ -393,7 +393,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
                         if (smartErrFlg)
                         {
                             StrgFsCommon.ESMStrgFsReporting(rm.GetString("STRG_TRAPNAME_SMART_ERR"), 2147746793,
-                                "ESMStorageService", "Storage HD Unit", rm.GetString("STRG_EVENTMESS_SMART_ERR"), rm.GetString("STRG_DEALMETHOD_SMART_ERR"), strParam2, true);
+                                "ESMStorageService", "Storage HD Unit", rm.GetString("STRG_EVENTMESS_SMART_ERR"), rm.GetString("STRG_DEALMETHOD_SMART_ERR"), smartParam, true);
                             smartErrFlg = false;
                         }
                     }
@@ -448,10 +448,10 @@ namespace ESM.AS.Provider.ESMStorageProvider
                                                     // The SSD's address and ID strings are built from
                                                     // the current IDE device. The same format strings
                                                     // are used for the IDE disks in the SMART check.
-                                                    object[] strParam3 = new object[2];
+                                                    object[] lifeParam = new object[2];
                                                     // ssd情報
-                                                    strParam3[0] = string.Format(rm.GetString("IDS_HDIADDR"), nowideinst.Index, nowideinst.IDEConfiguration);
-                                                    strParam3[1] = string.Format(rm.GetString("IDS_HDIID"), nowideinst.DeviceTypeIndex, nowideinst.Model.Trim(), nowideinst.FirmwareRevision.Trim());
+                                                    lifeParam[0] = string.Format(rm.GetString("IDS_HDIADDR"), nowideinst.Index, nowideinst.IDEConfiguration);
+                                                    lifeParam[1] = string.Format(rm.GetString("IDS_HDIID"), nowideinst.DeviceTypeIndex, nowideinst.Model.Trim(), nowideinst.FirmwareRevision.Trim());
 
                                                     //寿命情報Lv基にトラップ通報
                                                     if (nowlifeinst.EnduranceRemaining < (byte)LifeSpanKeys.END || nowlifeinst.EnduranceRemaining > (byte)LifeSpanKeys.SAFE)
@@ -496,7 +496,7 @@ namespace ESM.AS.Provider.ESMStorageProvider
 
                                                     StrgFsCommon.ESMStrgFsOutputDebugLog("       Report_LifeSpanLv" + nowlifeinst.EnduranceRemaining);
                                                     StrgFsCommon.ESMStrgFsReporting(rm.GetString(trap), evcode[nowlifeinst.EnduranceRemaining],
-                                                            "ESMStorageService", "Storage HD Unit", rm.GetString(evtMsg), rm.GetString(remedy), strParam3, actionKey);
+                                                            "ESMStorageService", "Storage HD Unit", rm.GetString(evtMsg), rm.GetString(remedy), lifeParam, actionKey);
                                                     break;
                                                 }
                                             }
