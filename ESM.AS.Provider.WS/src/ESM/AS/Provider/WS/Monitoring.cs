@@ -66,7 +66,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (ThreadInterruptedException) 
             {
-                log.OutputLog(3, monitoringSensorType + " monitorning stops");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, monitoringSensorType + " monitorning stops");
             }
         }
 

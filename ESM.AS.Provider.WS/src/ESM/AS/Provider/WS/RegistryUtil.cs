@@ -66,7 +66,7 @@ namespace ESM.AS.Provider.WS
                 registry_key = Registry.LocalMachine.OpenSubKey(key,false);
                 if (registry_key == null)
                 {
-                    log.OutputLog(3, "Target registry path is not exist : " + parameter);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Target registry path is not exist : " + parameter);
                     return null;
                 }
 
@@ -78,7 +78,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(4, exc.Message + " Faiuler to read registry data : " + parameter);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, exc.Message + " Faiuler to read registry data : " + parameter);
 
                 return null;
             }
@@ -111,7 +111,7 @@ namespace ESM.AS.Provider.WS
                 registry_key = Registry.LocalMachine.OpenSubKey(key,false);
                 if (registry_key == null)
                 {
-                    log.OutputLog(3, "Target registry path is not exist : " + parameter);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Target registry path is not exist : " + parameter);
                     return ESM_Sensor.UNKNOWN;
                 }              
 
@@ -124,7 +124,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(4, exc.Message + " Target registry path is not exist : " + parameter);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, exc.Message + " Target registry path is not exist : " + parameter);
                 return ESM_Sensor.UNKNOWN;
             }
             finally
@@ -153,7 +153,7 @@ namespace ESM.AS.Provider.WS
 
             if (ioCode == ESM_Sensor.UNKNOWN)
             {
-                log.OutputLog(4, "ReturnValue is null [Key]:" + registry_path + " [ValueName]:IoControlCode");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "ReturnValue is null [Key]:" + registry_path + " [ValueName]:IoControlCode");
                 return ESM_Sensor.UNKNOWN_IO_CONTROL_CODE;
             }
 
@@ -219,7 +219,7 @@ namespace ESM.AS.Provider.WS
                     int senser_type = ObtainSensorType(sensorID);
                     if (senser_type == int.MinValue)
                     {
-                        log.OutputLog(1, "SensorID:" + sensorID + " cannot change monitoring setting status.");
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "SensorID:" + sensorID + " cannot change monitoring setting status.");
                         return false;
                     }
 
@@ -232,7 +232,7 @@ namespace ESM.AS.Provider.WS
                 }
                 catch (Exception e)
                 {
-                    log.OutputLog(1, e.Message + " Failure to monitoring setting update [SensorID]:" + sensorID);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to monitoring setting update [SensorID]:" + sensorID);
                     return false;
                 }
             }
@@ -262,7 +262,7 @@ namespace ESM.AS.Provider.WS
                         (senser_type != 1))
                     {
                         WriteValue(resistry_path, "Shutdown", Convert.ToInt32(false));
-                        log.OutputLog(3, "SensorID:" + sensorID + " cannot change shutdown setting status.");
+                        log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "SensorID:" + sensorID + " cannot change shutdown setting status.");
                         return false;
                     }
                     //設定を反転しレジストリに書き込む
@@ -271,7 +271,7 @@ namespace ESM.AS.Provider.WS
                 }
                 catch (Exception e)
                 {
-                    log.OutputLog(1, e.Message + " Failure to shutdown setting update [SensorID]:" + sensorID);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to shutdown setting update [SensorID]:" + sensorID);
                     return false;
                 }
             }
@@ -294,7 +294,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(1, exc.Message + " Failue to get monitoring setting [sensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Failue to get monitoring setting [sensorID]:" + sensorID);
                 return true;
             }
         }
@@ -417,7 +417,7 @@ namespace ESM.AS.Provider.WS
             // as the default whenever UNKNOWN falls outside this range.
             if (sampling_time > 3600 || sampling_time < 1)
             {
-                log.OutputLog(3, "Default sampling time is set  " + sensorType.ToString()+ " sensor.");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Default sampling time is set  " + sensorType.ToString()+ " sensor.");
                 return ESM_Sensor.DEFAULT_SAMPLING_TIME;
             }
 
@@ -542,7 +542,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(1, exc.Message + " Failue to get shutdown setting [sensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Failue to get shutdown setting [sensorID]:" + sensorID);
                 return true;
             }
         }
@@ -563,7 +563,7 @@ namespace ESM.AS.Provider.WS
 
             if (tuning == ESM_Sensor.UNKNOWN)
             {
-                log.OutputLog(5, "Failure to get Tuning value");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Failure to get Tuning value");
                 return 0;
             }
 
@@ -588,14 +588,14 @@ namespace ESM.AS.Provider.WS
                 string addition = ReadValueToString(registry_path, "Addition");         
                 if(addition == null)
                 {
-                    log.OutputLog(5, "Failure to get Addition");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Failure to get Addition");
                     return 0;
                 }
                 return double.Parse(addition);
             }
             catch (Exception exc)
             {
-                log.OutputLog(5, exc.Message + " Failure to get Addition");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, exc.Message + " Failure to get Addition");
                 return 0;
             }
         }
@@ -618,14 +618,14 @@ namespace ESM.AS.Provider.WS
 
                 if (multiplication == null)
                 {
-                    log.OutputLog(5, "Failure to get Multiplication");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Failure to get Multiplication");
                     return 0;
                 }
                 return double.Parse(multiplication);
             }
             catch (Exception exc)
             {
-                log.OutputLog(5, exc.Message + " Failure to get Multiplication");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, exc.Message + " Failure to get Multiplication");
                 return 0;
             }
         }
@@ -648,7 +648,7 @@ namespace ESM.AS.Provider.WS
                 string value_nominallevel = ReadValueToString(registry_path,"NominalLevel");             
                 if (value_nominallevel == null)
                 {
-                    log.OutputLog(5, "Failure to get Nominal Level");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Failure to get Nominal Level");
                     return 0;
                 }
 
@@ -656,7 +656,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(5, exc.Message + " Failure to get Nominal Level");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, exc.Message + " Failure to get Nominal Level");
                 return 0;
             }
         }
@@ -673,7 +673,7 @@ namespace ESM.AS.Provider.WS
 
             if (wait_time == ESM_Sensor.UNKNOWN)
             {
-                log.OutputLog(5, "Failure to get wait time");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Failure to get wait time");
                 return ESM_Sensor.DEFAULT_WAIT_TIME;
             }
 
@@ -701,7 +701,7 @@ namespace ESM.AS.Provider.WS
             // read back unchanged. Because the type is ushort, the <= 0 check only catches 0.
             if (newInterval > 3600 || newInterval <= 0)
             {
-                log.OutputLog(3, "Invalid sampling time is designated. [Target]:" + sensorType + " [Value]:" + newInterval + "sec");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Invalid sampling time is designated. [Target]:" + sensorType + " [Value]:" + newInterval + "sec");
                 return false; 
             }
             switch (sensorType)
@@ -725,12 +725,12 @@ namespace ESM.AS.Provider.WS
                 // ReadValueToInt can unbox.
                 registryUtil.WriteValue(registry_path, value_name, (int)newInterval );
 
-                log.OutputLog(3, "Success to update sampling time. [Target]:" + sensorType + " [Value]:" + newInterval + "sec");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "Success to update sampling time. [Target]:" + sensorType + " [Value]:" + newInterval + "sec");
                 return true;
             }
             catch (Exception exc)
             {
-                log.OutputLog(1, exc.Message + " Failure to update sampling time. [Target]:" + sensorType);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Failure to update sampling time. [Target]:" + sensorType);
                 return false;
             }
         }
@@ -750,13 +750,13 @@ namespace ESM.AS.Provider.WS
                 // see success.
                 if (key == null || value == null)
                 {
-                    log.OutputLog(1, "Failure to write registry value due to argument is null");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Failure to write registry value due to argument is null");
                     return;
                 }
 
                 if (valueName == null)
                 {
-                    log.OutputLog(5, "The write registry value name is NULL");
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "The write registry value name is NULL");
                 }
 
                 // CreateSubKey opens the key if it exists and creates it if it does not. Other
@@ -766,7 +766,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception e)
             {
-                log.OutputLog(1, e.Message + "");
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + "");
                 throw e;
             }
             finally
@@ -803,7 +803,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(1, exc.Message + " Registry access error [Key]:" + registryPath);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Registry access error [Key]:" + registryPath);
                 return false;
             }
             finally
@@ -835,7 +835,7 @@ namespace ESM.AS.Provider.WS
                 object ret_value = registry_key.GetValue(value);
                 if (ret_value == null)
                 {
-                    log.OutputLog(3, "The registry is nothing" + parameter);
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, "The registry is nothing" + parameter);
                     return false;
                 }
 
@@ -843,7 +843,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(3, exc.Message + " The registry is nothing" + parameter);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.INFO, exc.Message + " The registry is nothing" + parameter);
                 return false;
             }          
             finally
@@ -893,7 +893,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {   
-                log.OutputLog(1, exc.Message + " Failue to init of monitoring setting registry [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Failue to init of monitoring setting registry [SensorID]:" + sensorID);
             }
         }
 
@@ -945,7 +945,7 @@ namespace ESM.AS.Provider.WS
             }
             catch (Exception exc)
             {
-                log.OutputLog(1, exc.Message + " Failue to init of shutdown setting registry [SensorID]:" + sensorID);
+                log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, exc.Message + " Failue to init of shutdown setting registry [SensorID]:" + sensorID);
             }
         }
     }

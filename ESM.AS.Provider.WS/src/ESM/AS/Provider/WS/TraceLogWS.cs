@@ -82,7 +82,7 @@ namespace ESM.AS.Provider.WS
             FileInfo log_file = new FileInfo(filePath);
             if (!log_file.Exists)
             {
-                traceLog.OutputLog(3, SoftWareInfomation.NAME + " is started.");
+                traceLog.OutputLog((int)ESM_SensorConfig.LogLevel.INFO, SoftWareInfomation.NAME + " is started.");
             }
         }
 
@@ -121,7 +121,7 @@ namespace ESM.AS.Provider.WS
             }
             else
             {
-                errorLevel = 5;
+                errorLevel = (uint)ESM_SensorConfig.LogLevel.TRACE;
             }
             OutputLog(errorLevel, message);
         }
