@@ -752,7 +752,7 @@ namespace ESM.AS.Provider.WS
                 alertValues[0] = CurrentReading + " C.";
                 alertValues[1] = SensorNumber;
                 alertValues[2] = Name;
-                alertValues[3] = GetAlertThreshold(alertInfo[12]) + " C.";
+                alertValues[3] = GetAlertThreshold(alertInfo[(int)AlertSending.TableItem.ReturnedThreshold]) + " C.";
 
             }
             else

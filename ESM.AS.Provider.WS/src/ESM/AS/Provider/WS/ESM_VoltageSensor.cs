@@ -636,7 +636,7 @@ namespace ESM.AS.Provider.WS
         protected override object[] CreateAlertValues(string[] alertInfo, SoftWareInfomation.LocaleID localeID)
         {
 
-            string eventID = alertInfo[5];
+            string eventID = alertInfo[(int)AlertSending.TableItem.EventID];
             object[] alertValues = new object[ALERT_VALUE_NUMBER];
             
             // Recover and warning events use a seven-value layout with the sensor number and
@@ -657,14 +657,14 @@ namespace ESM.AS.Provider.WS
                     alertValues[4] = AlertSensorName.EN;
                 }
                 alertValues[5] = CurrentReading + " mV";
-                alertValues[6] = GetAlertThreshold(alertInfo[12]) + " mV";
+                alertValues[6] = GetAlertThreshold(alertInfo[(int)AlertSending.TableItem.ReturnedThreshold]) + " mV";
             }
             else
             {
                 alertValues[0] = System.DateTime.Now;
                 alertValues[1] = Name;
                 alertValues[2] = CurrentReading + " mV";
-                alertValues[3] = GetAlertThreshold(alertInfo[12]) + " mV";
+                alertValues[3] = GetAlertThreshold(alertInfo[(int)AlertSending.TableItem.ReturnedThreshold]) + " mV";
                 alertValues[4] = null;
                 alertValues[5] = null;
                 alertValues[6] = null;
