@@ -310,9 +310,9 @@ namespace ESM.AS.Provider.WS
         /// </summary>
         public static void ObtainMonitoringSetting()
         {
-            foreach (ESM_FanSensor _fandata in fanSensorData)
+            foreach (ESM_FanSensor fan in fanSensorData)
             {
-                _fandata.isMonitoringEnable = registryUtil.ObtainMonitoringSetting(_fandata.sensorID);
+                fan.isMonitoringEnable = registryUtil.ObtainMonitoringSetting(fan.sensorID);
             }
         }
 
@@ -333,7 +333,7 @@ namespace ESM.AS.Provider.WS
         public static void UpdateInstance()
         {
             //ドライバからデータを取得した際に1度でもステータスが変化していればtrueにする
-            bool readSuccessStatus = false;
+            bool isNeedSendAlert = false;
             IntPtr handleFile = Win32ApiAccessor.INVALID_HANDLE_VALUE;
             log.OutputLog((uint)ESM_SensorConfig.LogLevel.TRACE, "Fan sensor update thread starts.");
 
@@ -366,7 +366,7 @@ namespace ESM.AS.Provider.WS
                         // and only after a second reading.
                         if (true == FanSensorData[i].IsStatusChanged())
                         {
-                            readSuccessStatus = true;
+                            isNeedSendAlert = true;
                         }
                     }
                     //メンバーのremove()
@@ -380,7 +380,7 @@ namespace ESM.AS.Provider.WS
                         }
                     }
                     //値を更新
-                    if (readSuccessStatus == true)
+                    if (isNeedSendAlert == true)
                     {
                         //OS環境の差異で値が取れない場合があるため、都度待つようにする
                         WaitTime();
@@ -499,12 +499,11 @@ namespace ESM.AS.Provider.WS
                     return UNKNOWN;
                 }
                 //現在値取得のためにドライバへ対してRASからデータを取得するように指示を出す
-                RasValue ret = rasDriver.GetRasValues(handleFile, IoControlCode, sensorID);
+                RasValue rasValue = rasDriver.GetRasValues(handleFile, IoControlCode, sensorID);
                 // The raw driver value is scaled by the tuning value in the same way as the limit
                 // in UpdateThreshold, so the two can be compared. For example, a raw value of 30
                 // with tuning 60 gives 1800. The multiplication is unchecked.
-                int temperature = ret.Current_Value * tuning;
-                return temperature;
+                return rasValue.Current_Value * tuning;
             }
             catch (SensorIsNotImplementedException e)
             {
@@ -538,16 +537,16 @@ namespace ESM.AS.Provider.WS
                 {
                     return;
                 }
-                RasValue ret = rasDriver.GetRasValues(handleFile, IoControlCode, sensorID);
+                RasValue rasValue = rasDriver.GetRasValues(handleFile, IoControlCode, sensorID);
 
                 //Fanセンサーのシャットダウン設定から生存検知の閾値を決定する
                 if (isShutdown)
                 {
-                    lowerThresholdCritical = ret.Limit_low * tuning;
+                    lowerThresholdCritical = rasValue.Limit_low * tuning;
                 }
                 else
                 {
-                    lowerThresholdNonCritical = ret.Limit_low * tuning;
+                    lowerThresholdNonCritical = rasValue.Limit_low * tuning;
                 }
 
             }
