@@ -162,15 +162,15 @@ namespace ESM.AS.Provider.WS
         /// <param name="ioControlCode">I/O Control Code</param>
         /// <param name="sensorNumber">Sensor number</param>
         /// <param name="sensorID">Sensor ID</param>
-        /// <param name="registryUtils">Registry Utility</param>
-        /// <param name="rasDrivers">WinAPI Accessor</param>
-        public ESM_LiquidLeakageSensor(string name, uint ioControlCode, int sensorNumber, int sensorID, IRegistryUtil registryUtils, IWin32ApiAccessor rasDrivers)
+        /// <param name="registry">Registry Utility</param>
+        /// <param name="win32Api">WinAPI Accessor</param>
+        public ESM_LiquidLeakageSensor(string name, uint ioControlCode, int sensorNumber, int sensorID, IRegistryUtil registry, IWin32ApiAccessor win32Api)
             : base(name, SensorType.LiquidLeak, DetailSensorType.Undefined, true, ioControlCode, sensorNumber, sensorID)
         {
             // This constructor replaces the shared static accessors for the whole class, not just
             // for this instance, and always enables monitoring.
-            registryUtil = registryUtils;
-            rasDriver = rasDrivers;
+            registryUtil = registry;
+            rasDriver = win32Api;
             this.isMonitoringEnable = true;
             this.sensorID = sensorID;
         }
@@ -223,12 +223,12 @@ namespace ESM.AS.Provider.WS
                 // null instead of throwing to the WMI client.
                 UpdateInstance();
 
-                foreach (ESM_LiquidLeakageSensor esm in liquidLeakageSensorData)
+                foreach (ESM_LiquidLeakageSensor sensor in liquidLeakageSensorData)
                 {
                     // Names are compared case-sensitively with ordinal string equality.
-                    if (name == esm.Name)
+                    if (name == sensor.Name)
                     {
-                        return esm;
+                        return sensor;
                     }
                 }
                 return null;
