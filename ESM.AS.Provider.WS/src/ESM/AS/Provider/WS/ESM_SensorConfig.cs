@@ -205,10 +205,9 @@ namespace ESM.AS.Provider.WS
         /// </summary>
         private static void CreateInstance()
         {
-            ESM_SensorConfig o = new ESM_SensorConfig();
             // The singleton is stored before the sampling times are read, so GetAction never
             // returns null after this.
-            sensorConfig = o;
+            sensorConfig = new ESM_SensorConfig();
             ObtainTemperatureSamplingTime();
             ObtainOtherSamplingTime();
         }

@@ -608,8 +608,7 @@ namespace ESM.AS.Provider.WS
                 // The raw driver value is scaled linearly into millivolts. For example, raw 200 ×
                 // 6.0 + 0 gives 1200. The cast to int truncates toward zero, so 1199.9 becomes
                 // 1199.
-                double conversionValue = rasValues.Current_Value * multiplication + addition;
-                return (int)conversionValue;  
+                return (int)(rasValues.Current_Value * multiplication + addition);
             }
             catch (SensorIsNotImplementedException sensorNotFound)
             {

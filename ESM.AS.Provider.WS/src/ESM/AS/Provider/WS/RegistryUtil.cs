@@ -118,9 +118,7 @@ namespace ESM.AS.Provider.WS
                 // The unboxing cast needs a REG_DWORD. A string or QWORD value throws
                 // InvalidCastException, and a missing value throws NullReferenceException; both
                 // are caught below.
-                int ret_value = (int)registry_key.GetValue(valueName);
-
-                return ret_value;
+                return (int)registry_key.GetValue(valueName);
             }
             catch (Exception exc)
             {
@@ -512,14 +510,14 @@ namespace ESM.AS.Provider.WS
                 default:
                     throw new RegistryNotFoundException();
             }
-            int num = registryUtil.ReadValueToInt("SYSTEM\\CurrentControlSet\\services\\NECRAS\\Sensors", registry_value);
+            int numberOfSensor = registryUtil.ReadValueToInt("SYSTEM\\CurrentControlSet\\services\\NECRAS\\Sensors", registry_value);
             
-            if (num == ESM_Sensor.UNKNOWN)
+            if (numberOfSensor == ESM_Sensor.UNKNOWN)
             {
                 throw new RegistryNotFoundException();
             }
 
-            return num;
+            return numberOfSensor;
         }
         
         /// <summary>

@@ -106,10 +106,10 @@ namespace ESM.AS.Provider.WS
         {
             try
             {
-                System.Reflection.Assembly ass = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // FileVersionInfo reads the product version of the executing assembly file. Any
                 // failure gives "Unknown" so that type initialization does not fail.
-                FileVersionInfo ver = FileVersionInfo.GetVersionInfo(ass.Location);
+                FileVersionInfo ver = FileVersionInfo.GetVersionInfo(assembly.Location);
                 return ver.ProductVersion;
             }
             catch (Exception)

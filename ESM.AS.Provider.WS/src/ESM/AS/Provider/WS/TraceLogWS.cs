@@ -232,9 +232,7 @@ namespace ESM.AS.Provider.WS
                 }
 
                 // The stored level is used as is, with no range check, including 0.
-                int logLevel = (int)subKey.GetValue("LogLevel");
-
-                return logLevel;
+                return (int)subKey.GetValue("LogLevel");
             }
             catch (Exception e)
             {
@@ -266,9 +264,7 @@ namespace ESM.AS.Provider.WS
                     return DEFAULT_GENERATION;
                 }
 
-                int logGeneration = (int)subKey.GetValue("Generation");
-
-                return logGeneration;
+                return (int)subKey.GetValue("Generation");
             }
             catch (Exception e)
             {
