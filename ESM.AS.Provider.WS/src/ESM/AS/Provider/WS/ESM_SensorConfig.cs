@@ -237,8 +237,7 @@ namespace ESM.AS.Provider.WS
                 if (Monitoring.IsEnable)
                 {
                     log.OutputLog((uint)LogLevel.INFO, "Service mode has already started");
-                    // Failure is uint.MaxValue, which has the same value as WmiReturnCode.FAILURE.
-                    return uint.MaxValue;
+                    return WmiReturnCode.FAILURE;
                 }
 
                 // The flag is set before the threads start, so a second concurrent call under the
@@ -286,7 +285,7 @@ namespace ESM.AS.Provider.WS
                 if (!Monitoring.IsEnable)
                 {
                     log.OutputLog((uint)LogLevel.INFO, "This provider mode is already Non-Service mode");
-                    return uint.MaxValue;
+                    return WmiReturnCode.FAILURE;
                 }
 
                 // OR-ing with SUCCESS (0) just passes on FAILURE if any thread failed to stop.
@@ -316,7 +315,7 @@ namespace ESM.AS.Provider.WS
                 log.OutputLog((uint)LogLevel.INFO, "Success to update monitoring setting. [sensorID]:" + sensorID);
                 return WmiReturnCode.SUCCESS;
             }
-            return uint.MaxValue;
+            return WmiReturnCode.FAILURE;
         }
 
         /// <summary>
@@ -337,7 +336,7 @@ namespace ESM.AS.Provider.WS
                 log.OutputLog((uint)LogLevel.INFO, "Success to update shutdown setting. sensorID:" + sensorID);
                 return WmiReturnCode.SUCCESS;
             }
-            return uint.MaxValue;
+            return WmiReturnCode.FAILURE;
         }
 
         /// <summary>
@@ -355,7 +354,7 @@ namespace ESM.AS.Provider.WS
                 ObtainTemperatureSamplingTime();
                 return WmiReturnCode.SUCCESS;
             }
-            return uint.MaxValue;
+            return WmiReturnCode.FAILURE;
         }
 
         /// <summary>
@@ -373,7 +372,7 @@ namespace ESM.AS.Provider.WS
                 ObtainOtherSamplingTime();
                 return WmiReturnCode.SUCCESS;
             }
-            return uint.MaxValue;
+            return WmiReturnCode.FAILURE;
         }
 
         /// <summary>
