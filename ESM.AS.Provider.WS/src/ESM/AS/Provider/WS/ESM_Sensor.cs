@@ -788,30 +788,30 @@ namespace ESM.AS.Provider.WS
                 {
                     start = LastStatus;
                 }
-                SensorStatus tempSensorStaus = start;
+                SensorStatus nextStatus = start;
                 AlertSending alertSending = null;
                 // One alert is sent for each severity step. For example, going from Normal to
                 // UpperCritical sends Normal to UpperNonCritical and then UpperNonCritical to
                 // UpperCritical. A step with no matching table row is skipped, and stepping
                 // continues.
-                while (CurrentStatus != tempSensorStaus)
+                while (CurrentStatus != nextStatus)
                 {
-                    if (CurrentStatus > tempSensorStaus)
+                    if (CurrentStatus > nextStatus)
                     {
-                        tempSensorStaus = start + 1;
+                        nextStatus = start + 1;
                     }
-                    else if (CurrentStatus < tempSensorStaus)
+                    else if (CurrentStatus < nextStatus)
                     {
-                        tempSensorStaus = start - 1;
+                        nextStatus = start - 1;
                     }
-                    alertSending = new AlertSending(this, start, tempSensorStaus, SoftWareInfomation.LocalID);
+                    alertSending = new AlertSending(this, start, nextStatus, SoftWareInfomation.LocalID);
                     if (alertSending.isEnable)
                     {
                         //標準アラートセットの作成
                         object[] alertValues = CreateAlertValues(alertSending.AlertInfo, SoftWareInfomation.LocalID);
                         alertSending.Send(alertValues);
                     }
-                    start = tempSensorStaus;
+                    start = nextStatus;
                 }
             }
             catch (Exception e)
