@@ -249,7 +249,7 @@ namespace ESM.AS.Provider.WS
         /// <param name="values">アラートSenderへ渡すデータ。詳細はSender.csに定義しています</param>
         public void Send(object[] values)
         {
-            UInt32 alertID32u = 0;
+            UInt32 alertID = 0;
             // "N/A" in the table stands for an empty field. The replacement changes the cached row
             // in place, so a second Send on the same instance sees the blanks, not "N/A".
             for (int i = 0; i < alertInfo.Length; i++)
@@ -264,9 +264,9 @@ namespace ESM.AS.Provider.WS
                 // The EventID column holds hexadecimal text without a prefix; for example "1F"
                 // becomes 31. Text that is empty or not hexadecimal throws, and the catch below
                 // logs it and sends nothing.
-                alertID32u = Convert.ToUInt32(alertInfo[(int)TableItem.EventID], 16);
+                alertID = Convert.ToUInt32(alertInfo[(int)TableItem.EventID], 16);
                 Alert alert = new Alert(alertInfo[(int)TableItem.TrapName],
-                                        alertID32u,
+                                        alertID,
                                         alertInfo[(int)TableItem.EventSource],
                                         alertInfo[(int)TableItem.AlertType],
                                         alertInfo[(int)TableItem.ESMKind],
@@ -281,7 +281,7 @@ namespace ESM.AS.Provider.WS
                 bool result = alert.ReportEvent(true, true, true);
                 if (result == false)
                 {
-                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Failure to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16) + " [ErrorCode]:0x" + String.Format("{0:X2}", alert.ErrorCode));
+                    log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, "Failure to alert sending. [AlertID]:0x" + Convert.ToString(alertID, 16) + " [ErrorCode]:0x" + String.Format("{0:X2}", alert.ErrorCode));
                     return;
                 }
             }
@@ -290,7 +290,7 @@ namespace ESM.AS.Provider.WS
                 log.OutputLog((uint)ESM_SensorConfig.LogLevel.ERROR, e.Message + " Failure to alert sending.");
                 return;
             }
-            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Success to alert sending. [AlertID]:0x" + Convert.ToString(alertID32u, 16));
+            log.OutputLog((uint)ESM_SensorConfig.LogLevel.DEBUG, "Success to alert sending. [AlertID]:0x" + Convert.ToString(alertID, 16));
         }
 
         /// <summary>
