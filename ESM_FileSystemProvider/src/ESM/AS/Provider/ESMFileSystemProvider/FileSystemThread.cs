@@ -3,7 +3,6 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
     using System;
     using System.Management.Instrumentation;
 
-    using ESMConstant;
     using ESM.AS.Provider.ESMStrgFsCommon;
     /// <summary>
     /// File system monitoring thread provider

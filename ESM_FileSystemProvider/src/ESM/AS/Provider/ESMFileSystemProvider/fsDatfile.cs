@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 
 namespace ESM.AS.Provider.ESMFileSystemProvider
 {
-    using ESMConstant;
-
     /// <summary>
     /// Bundles the config singleton, the total-number singleton and the per-file-system list so
     /// they can be serialized together as one unit.
