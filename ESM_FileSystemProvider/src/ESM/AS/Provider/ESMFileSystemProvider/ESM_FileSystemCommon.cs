@@ -112,7 +112,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
             }
             catch (Exception ex)
             {
-                string[] msgArray = { ex.GetType().FullName.ToString() + ":" + ex.Message };
+                string[] msgArray = { ex.GetType().FullName + ":" + ex.Message };
                 ESMStrgFsCommon.StrgFsCommon.ESMStrgFsOutputErrorLog(msgArray);
             }
             finally
@@ -226,7 +226,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     catch (Exception e)
                     {
                         // log output
-                        string[] msgArray = { "[new FileStream()] " + e.GetType().FullName.ToString() + ":" + e.Message };
+                        string[] msgArray = { "[new FileStream()] " + e.GetType().FullName + ":" + e.Message };
                         ESMStrgFsCommon.StrgFsCommon.ESMStrgFsOutputWarningLog(msgArray);
 
                         string[] msgArray2 = { "Data file is invalid. Initialize" };
@@ -248,7 +248,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                             binaryFormatter = null;
 
                             // log output
-                            string[] msgArray = { "[new BinaryFormatter()] " + e.GetType().FullName.ToString() + ":" + e.Message };
+                            string[] msgArray = { "[new BinaryFormatter()] " + e.GetType().FullName + ":" + e.Message };
                             ESMStrgFsCommon.StrgFsCommon.ESMStrgFsOutputWarningLog(msgArray);
 
                             string[] msgArray2 = { "Data file is invalid. Initialize" };
@@ -279,7 +279,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                         catch(Exception e)
                         {
                             // log output
-                            string[] msgArray = { "[binaryFormatter.Deserialize()] " + e.GetType().FullName.ToString() + ":" + e.Message };
+                            string[] msgArray = { "[binaryFormatter.Deserialize()] " + e.GetType().FullName + ":" + e.Message };
                             ESMStrgFsCommon.StrgFsCommon.ESMStrgFsOutputWarningLog(msgArray);
 
                             string[] msgArray2 = { "Data file is invalid. Initialize" };

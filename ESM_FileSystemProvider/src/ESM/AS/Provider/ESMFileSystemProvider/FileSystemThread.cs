@@ -21,7 +21,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
             // instance from any bind reports the current thread state.
             get
             {
-                return (UInt32)ESM_FileSystemCommon.ESMFileSysGetThreadSts();
+                return ESM_FileSystemCommon.ESMFileSysGetThreadSts();
             }
         }
 
