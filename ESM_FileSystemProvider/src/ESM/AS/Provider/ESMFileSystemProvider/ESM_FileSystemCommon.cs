@@ -54,14 +54,14 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
         //Default configuration
         private const int FS_DEF_MONITOR_CYCLE = 60;
-        private const int FS_DEF_MAX_MONITOR_CYCLE = 3600;
-        private const int FS_DEF_MIN_MONITOR_CYCLE = 10;
+        internal const int FS_DEF_MAX_MONITOR_CYCLE = 3600;
+        internal const int FS_DEF_MIN_MONITOR_CYCLE = 10;
 
         //Setting types
-        private const int FS_CFG_MONITOR_CYCLE = 17;
-        private const int FS_CFG_MONITOR_THRESHOLD = 18;
-        private const int FS_CFG_WARNING_THRESHOLD = 19;
-        private const int FS_CFG_FATAL_THRESHOLD = 20;
+        internal const int FS_CFG_MONITOR_CYCLE = 17;
+        internal const int FS_CFG_MONITOR_THRESHOLD = 18;
+        internal const int FS_CFG_WARNING_THRESHOLD = 19;
+        internal const int FS_CFG_FATAL_THRESHOLD = 20;
 
         //Event IDs
         private const uint EVENTID_FREEBLK_FATAL = 3221488616u;
@@ -152,7 +152,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     }
                     else
                     {
-                        ESMStrgFsCommon.StrgFsCommon.ESMStrgFsTraceLog(1);
+                        ESMStrgFsCommon.StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_FS);
                     }
                     
                     //Create ESMStorage Object
@@ -1975,7 +1975,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                 if (fileSysThread == null)
                 {
-                    ESMStrgFsCommon.StrgFsCommon.ESMStrgFsTraceLog(1);
+                    ESMStrgFsCommon.StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_FS);
 
                     //Get serviceMode before create thread
                     serviceMode = ESMStrgFsCommon.StrgFsCommon.ESMStrgFsGetServiceMode();

@@ -38,7 +38,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
             try
             {
 
-                StrgFsCommon.ESMStrgFsTraceLog(1);
+                StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_FS);
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_FileSystemThread_StartMonitoringThread_Start---");
 
                 StrgFsCommon.ESMStrgFsOutputInfoLog("FS_StartThread called");
@@ -76,7 +76,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
             try
             {
-                StrgFsCommon.ESMStrgFsTraceLog(1);
+                StrgFsCommon.ESMStrgFsTraceLog(StrgFsCommon.MODULE_FS);
                 StrgFsCommon.ESMStrgFsOutputDebugLog("/ESM_FileSystemThread_StopMonitoringThread_Start---");
                 
                 StrgFsCommon.ESMStrgFsOutputInfoLog("FS_StopThread called");
