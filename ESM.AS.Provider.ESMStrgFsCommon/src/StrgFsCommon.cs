@@ -61,7 +61,7 @@ namespace ESM.AS.Provider.ESMStrgFsCommon
             }
             else
             {
-                logs[module] = new TraceLog(logPaths[module], 3, 512000, 2);
+                logs[module] = new TraceLog(logPaths[module], TraceLog.Information, 512000, 2);
             }
         }
 
