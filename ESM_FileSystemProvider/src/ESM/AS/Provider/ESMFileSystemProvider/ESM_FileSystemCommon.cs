@@ -840,7 +840,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
             int preFsTotNum = 0;
             int newFsTotNum = 0;
             DriveInfo drive = null;
-            Boolean isNewInfo;
+            Boolean capacityUnread;
             Boolean changeFlg = false;
             Boolean searchFlg = false;
             short curFreeSpaceStatus;
@@ -856,7 +856,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                 preFsTotNum = 0;
                 newFsTotNum = 0;
                 drive = null;
-                isNewInfo = false;
+                capacityUnread = false;
 
                 try
                 {
@@ -969,7 +969,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                             ESMStrgFsCommon.StrgFsCommon.ESMStrgFsOutputDebugLog(msgArray18);
 
                             searchFlg = true;
-                            isNewInfo = false;
+                            capacityUnread = false;
 
                             saveFileSysInst.commonSetFlg = true;
                             saveFileSysInst.Index = item.Index;
@@ -995,12 +995,12 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                             // and its status becomes -1 instead of being judged.
                             if (drive.DriveType == DriveType.Fixed && item.Capacity == 0)
                             {
-                                isNewInfo = true;
+                                capacityUnread = true;
                             }
                             
                             // Thresholds set by the user survive only while the capacity in MB is
                             // unchanged. A resized volume gets the fresh 10% and 1% defaults.
-                            if (item.Capacity == fileSysInstItem.Capacity || isNewInfo == true)
+                            if (item.Capacity == fileSysInstItem.Capacity || capacityUnread == true)
                             {
                                 saveFileSysInst.WarningThreshold = fileSysInstItem.WarningThreshold;
                                 saveFileSysInst.WarningThresholdDefault = fileSysInstItem.WarningThresholdDefault;
@@ -1024,7 +1024,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                             if (saveFileSysInst.MonitorThreshold == 1)
                             {
                                 //Judge
-                                if (isNewInfo == true)
+                                if (capacityUnread == true)
                                 {
                                     curFreeSpaceStatus = -1;
                                 }
@@ -1597,7 +1597,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     }
 
                     shmLockInvoker = invoker;
-                    bool ptrFlg = true;
+                    bool deleteOld = true;
 
                     /***** Config *****/
                     if ((invoker & 0x1) == 0x1 && shmPtrFsConfig != IntPtr.Zero)
@@ -1622,9 +1622,9 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                         }
 
                         cfgStruct.fsConf = fileSysInstance.fileSystemConfig;
-                        // ptrFlg is true, so StructureToPtr frees any marshalled content already
+                        // deleteOld is true, so StructureToPtr frees any marshalled content already
                         // present at the destination before overwriting it.
-                        Marshal.StructureToPtr(cfgStruct, shmPtrFsConfig, ptrFlg);
+                        Marshal.StructureToPtr(cfgStruct, shmPtrFsConfig, deleteOld);
                     }
 
                     /***** TotalInfo *****/
@@ -1650,7 +1650,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                         }
 
                         fsStructTotNum.fsTotNum = fileSysInstance.fileSystemTotalNumber;
-                        Marshal.StructureToPtr(fsStructTotNum, shmPtrFsTotalNumber, ptrFlg);
+                        Marshal.StructureToPtr(fsStructTotNum, shmPtrFsTotalNumber, deleteOld);
                     }
 
                     /***** FS *****/
@@ -1683,7 +1683,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                             fileSysStruct.fileSystem = item;
 
-                            Marshal.StructureToPtr(fileSysStruct, tmpPtrAddr, ptrFlg);
+                            Marshal.StructureToPtr(fileSysStruct, tmpPtrAddr, deleteOld);
 
                             try
                             {
@@ -1795,7 +1795,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     if ((invoker & 0x4) == 0x4 && shmPtrFs != IntPtr.Zero)
                     {
                         IntPtr tmpPtrAddr = shmPtrFs;
-                        UInt16 fsTotalNum;
+                        UInt16 fsIdx;
 
                         try
                         {
@@ -1812,9 +1812,9 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                         // The read side trusts FileSystemTotalNumber, so the number of records
                         // read equals the number last published. When bit 0x2 is also set, the
                         // total number is refreshed above before this loop reads it.
-                        for (fsTotalNum = 0;
-                             fsTotalNum < fileSysInstance.fileSystemTotalNumber.FileSystemTotalNumber;
-                             fsTotalNum++)
+                        for (fsIdx = 0;
+                             fsIdx < fileSysInstance.fileSystemTotalNumber.FileSystemTotalNumber;
+                             fsIdx++)
                         {
                             FileSysStruct fileSysStruct;
                             try
