@@ -1254,10 +1254,10 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
         {
             try
             {
-                object[] trapParam;
-                object[] trapParam2;
-                object[] trapParam3;
-                object[] trapParam4;
+                object[] fatalParams;
+                object[] warningParams;
+                object[] normalParams;
+                object[] configChangeParams;
 
                 // data must be non-null even for the configuration-change event, since its fields
                 // are logged first.
@@ -1270,12 +1270,12 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                 // strings.
                 if (eventId == EVENTID_FREEBLK_FATAL)
                 {
-                    trapParam = new object[5];
-                    trapParam[0] = data.DeviceID;
-                    trapParam[1] = data.Index;
-                    trapParam[2] = data.FreeSparce;
-                    trapParam[3] = data.Capacity;
-                    trapParam[4] = data.FatalThreshold;
+                    fatalParams = new object[5];
+                    fatalParams[0] = data.DeviceID;
+                    fatalParams[1] = data.Index;
+                    fatalParams[2] = data.FreeSparce;
+                    fatalParams[3] = data.Capacity;
+                    fatalParams[4] = data.FatalThreshold;
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_FATAL"),
                         EVENTID_FREEBLK_FATAL,
@@ -1283,16 +1283,16 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                         FILE_SYS_CATEGORY,
                         rm.GetString("FS_EVENTMESS_FREEBLK_FATAL"),
                         rm.GetString("FS_DEALMETHOD_FREEBLK_FATAL"),
-                        trapParam, true);
+                        fatalParams, true);
                 }
                 else if (eventId == EVENTID_FREEBLK_WARNING)
                 {
-                    trapParam2 = new object[5];
-                    trapParam2[0] = data.DeviceID;
-                    trapParam2[1] = data.Index;
-                    trapParam2[2] = data.FreeSparce;
-                    trapParam2[3] = data.Capacity;
-                    trapParam2[4] = data.WarningThreshold;
+                    warningParams = new object[5];
+                    warningParams[0] = data.DeviceID;
+                    warningParams[1] = data.Index;
+                    warningParams[2] = data.FreeSparce;
+                    warningParams[3] = data.Capacity;
+                    warningParams[4] = data.WarningThreshold;
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_WARNING"),
                        EVENTID_FREEBLK_WARNING,
@@ -1300,15 +1300,15 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                        FILE_SYS_CATEGORY,
                        rm.GetString("FS_EVENTMESS_FREEBLK_WARNING"),
                        rm.GetString("FS_DEALMETHOD_FREEBLK_WARNING"),
-                       trapParam2, true);
+                       warningParams, true);
                 }
                 else if (eventId == EVENTID_FREEBLK_NORMAL)
                 {
-                    trapParam3 = new object[4];
-                    trapParam3[0] = data.DeviceID;
-                    trapParam3[1] = data.Index;
-                    trapParam3[2] = data.FreeSparce;
-                    trapParam3[3] = data.Capacity;
+                    normalParams = new object[4];
+                    normalParams[0] = data.DeviceID;
+                    normalParams[1] = data.Index;
+                    normalParams[2] = data.FreeSparce;
+                    normalParams[3] = data.Capacity;
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_NORMAL"),
                     EVENTID_FREEBLK_NORMAL,
@@ -1316,11 +1316,11 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     FILE_SYS_CATEGORY,
                     rm.GetString("FS_EVENTMESS_FREEBLK_NORMAL"),
                     rm.GetString("FS_DEALMETHOD_FREEBLK_NORMAL"),
-                    trapParam3, true);
+                    normalParams, true);
                 }
                 else if (eventId == EVENTID_CONFIGURATION_CHANGE)
                 {
-                    trapParam4 = new object[0];
+                    configChangeParams = new object[0];
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_CONFIGURATION_CHANGE"),
                     EVENTID_CONFIGURATION_CHANGE,
@@ -1328,7 +1328,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
                     FILE_SYS_CATEGORY,
                     rm.GetString("FS_EVENTMESS_CONFIGURATION_CHANGE"),
                     rm.GetString("FS_DEALMETHOD_CONFIGURATION_CHANGE"),
-                    trapParam4, true);
+                    configChangeParams, true);
                 }
 
                 // log output
