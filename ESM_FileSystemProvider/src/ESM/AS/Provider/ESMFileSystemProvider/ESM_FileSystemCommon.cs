@@ -70,7 +70,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
         private const uint EVENTID_CONFIGURATION_CHANGE = 1074005968u;
 
         //Reporting
-        private const string STRG_MODULE = "ESMFSService";
+        private const string FS_EVENT_SOURCE = "ESMFSService";
         private const string FILE_SYS_CATEGORY = "File System";
 
         /*********************************************************************/
@@ -1279,7 +1279,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_FATAL"),
                         EVENTID_FREEBLK_FATAL,
-                        STRG_MODULE,
+                        FS_EVENT_SOURCE,
                         FILE_SYS_CATEGORY,
                         rm.GetString("FS_EVENTMESS_FREEBLK_FATAL"),
                         rm.GetString("FS_DEALMETHOD_FREEBLK_FATAL"),
@@ -1296,7 +1296,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_WARNING"),
                        EVENTID_FREEBLK_WARNING,
-                       STRG_MODULE,
+                       FS_EVENT_SOURCE,
                        FILE_SYS_CATEGORY,
                        rm.GetString("FS_EVENTMESS_FREEBLK_WARNING"),
                        rm.GetString("FS_DEALMETHOD_FREEBLK_WARNING"),
@@ -1312,7 +1312,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_FREEBLK_NORMAL"),
                     EVENTID_FREEBLK_NORMAL,
-                    STRG_MODULE,
+                    FS_EVENT_SOURCE,
                     FILE_SYS_CATEGORY,
                     rm.GetString("FS_EVENTMESS_FREEBLK_NORMAL"),
                     rm.GetString("FS_DEALMETHOD_FREEBLK_NORMAL"),
@@ -1324,7 +1324,7 @@ namespace ESM.AS.Provider.ESMFileSystemProvider
 
                     ESMStrgFsCommon.StrgFsCommon.ESMStrgFsReporting(rm.GetString("FS_TRAPNAME_CONFIGURATION_CHANGE"),
                     EVENTID_CONFIGURATION_CHANGE,
-                    STRG_MODULE,
+                    FS_EVENT_SOURCE,
                     FILE_SYS_CATEGORY,
                     rm.GetString("FS_EVENTMESS_CONFIGURATION_CHANGE"),
                     rm.GetString("FS_DEALMETHOD_CONFIGURATION_CHANGE"),
